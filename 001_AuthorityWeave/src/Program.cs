@@ -44,7 +44,7 @@ namespace AuthorityWeave
             using (var cc = new MessageQueue(""))
             {
                 log.Message("Asking Weave to update selection from Authority");
-                var msg = req.Custom("com.renvotor.authority.Get");
+                var msg = req.Custom("com.renvotor.authority.Get", null);
                 if (cc.Send(msg))
                 {
                     log.Message("Bringing Weave to front");

@@ -50,7 +50,7 @@ namespace ElroZo.Addin.Authority
 			if (payload.launch == null)
 			{
 				IsAvailable = false;
-				failure("ulaunch application has not been set");
+				failure("ulaunch application has not been set", null);
 				return;
 			}
 
@@ -58,7 +58,7 @@ namespace ElroZo.Addin.Authority
 			if (!File.Exists(launch))
 			{
 				IsAvailable = false;
-				failure(string.Format("ulaunch application does not exist: {0}", launch));
+				failure(string.Format("ulaunch application does not exist: {0}", launch), null);
 				return;
 			}
 

@@ -87,7 +87,7 @@ namespace ElroZo.Api
                     return false;
                 }
 
-                System.Diagnostics.Process.Start("\"" + exe + "\"");
+                System.Diagnostics.Process.Start(exe);
                 _log.Message($"Started process {exe}");
                 return true;
             }

@@ -156,7 +156,7 @@ namespace ElroZo.Api
             pipeSecurity.AddAccessRule(rule);
 
             var pipe = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous, 4096, 4096, pipeSecurity);
+                PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 
             try
             {

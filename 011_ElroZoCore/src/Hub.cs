@@ -261,7 +261,7 @@ namespace ElroZo.Core
                 PipeOptions.Asynchronous,
                 4096,
                 4096,
-                pipeSecurity);
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 
             // One pipe instance is reused. After each client is disconnected, the loop waits for
             // the next one.
@@ -347,17 +347,21 @@ namespace ElroZo.Core
 
             var pipeSecurity = new PipeSecurity();
 
-            SecurityIdentifier userSid;
-            using (var identity = WindowsIdentity.GetCurrent())
+            // Mono has no Windows pipe security (nor the user's SID): there the pipe has none.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                userSid = identity.User;
-            }
+                SecurityIdentifier userSid;
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    userSid = identity.User;
+                }
 
-            // Only the current user's own SID is granted access, so other accounts cannot submit
-            // requests.
-            var pipeAccessRule = new PipeAccessRule(userSid,
-                PipeAccessRights.ReadWrite, AccessControlType.Allow);
-            pipeSecurity.AddAccessRule(pipeAccessRule);
+                // Only the current user's own SID is granted access, so other accounts cannot submit
+                // requests.
+                var pipeAccessRule = new PipeAccessRule(userSid,
+                    PipeAccessRights.ReadWrite, AccessControlType.Allow);
+                pipeSecurity.AddAccessRule(pipeAccessRule);
+            }
 
 
             // We only allow one connection. If we rely solely on the queue
@@ -372,7 +376,7 @@ namespace ElroZo.Core
                 PipeOptions.Asynchronous,
                 4096,
                 4096,
-                pipeSecurity);
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 
             while (!token.IsCancellationRequested)
             {

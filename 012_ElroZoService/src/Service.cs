@@ -142,7 +142,7 @@ namespace ElroZo.Service
             ps.AddAccessRule(par);
 
             var pipe = new NamedPipeServerStream("elrozo.service", PipeDirection.In, 1, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous, 4096, 4096, ps);
+                PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
             while (!token.IsCancellationRequested)
             {
                 try

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using ElroZo.Api;
+using Logger = ElroZo.Api.Logger;
 using System.Threading;
 using System.Net.Sockets;
 using WebSocketSharp;
@@ -19,7 +20,7 @@ using static ElroZo.Api.AddinRegistry;
 
 namespace ElroZo.Addin.Weave
 {
-    public class Addin : IAddinLifecycle
+    public class Addin : IAddin, IAddinLifecycle
     {
         private enum Browser
         {
@@ -405,7 +406,7 @@ namespace ElroZo.Addin.Weave
 
                     startOk = true;
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e.InnerException is SocketException)
                 {
                     this._log.Message(string.Format("Web socket server can't register on port {0}", _port));
                     this._port++;

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using ElroZo.Api;
+using Logger = ElroZo.Api.Logger;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -57,7 +58,7 @@ namespace ElroZo.Addin.Weave
             var rule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
             security.AddAccessRule(rule);
             var pipe = new NamedPipeServerStream(WeaveServiceRequest.ServicePipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
-                                                 PipeOptions.Asynchronous, 4096, 4096, security);
+                                                 PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null);
             while (!token.IsCancellationRequested)
             {
                 try
