@@ -44,11 +44,10 @@ namespace TrimWeave
                                     // Assign the handler to the event. This will allow us to specify a hard path to the SDK
                                     AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => AssemblyResolveEventHandler(sender, e, pathToSdkDll);
 
+                                    // The finally block below deletes the parameter file and
+                                    // exits with 0. Environment.Exit runs no finally block, so
+                                    // exit codes 1 and 2 leave the file in place.
                                     DisplayTrim(inputName, installPath, log);
-                                    // Environment.Exit skips nothing here: the finally block below
-                                    // still runs, deletes the parameter file and exits with 0, so
-                                    // exit codes 1 and 2 are replaced by 0.
-                                    Environment.Exit(0);
                                 }
                                 else
                                 {

@@ -20,7 +20,7 @@ namespace ElroZo.Api
         [DataMember(EmitDefaultValue = false, IsRequired = true, Name = "message")]
         public string Message { get; set; }
 
-        [DataMember(EmitDefaultValue = false, IsRequired = true, Name = "cause")]
+        [DataMember(EmitDefaultValue = false, IsRequired = false, Name = "cause")]
         public Exception Cause { get; set; }
     }
 }

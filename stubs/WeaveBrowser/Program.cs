@@ -56,12 +56,19 @@ namespace WeaveBrowser
                 page.OnMessage += (sender, e) => Console.WriteLine(e.Data);
                 page.OnClose += (sender, e) => closed.Set();
                 page.Connect();
-                string line;
-                while ((line = Console.ReadLine()) != null)
+                if (page.ReadyState != WebSocketState.Open)
                 {
-                    page.Send(line);
+                    return 1;
                 }
-                // Without input the page stays open until the hub goes.
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                    {
+                        page.Send(line);
+                    }
+                }) { IsBackground = true }.Start();
+                // The page stays open until the hub goes.
                 closed.WaitOne();
             }
             return 0;

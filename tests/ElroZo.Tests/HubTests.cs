@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Threading;
+using ElroZo.Api;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ElroZo.Tests
+{
+    /// <summary>ElroZo.Core's hub: start, routing, its control pipe; and ElroZo.Api's calls into it.</summary>
+    public class HubTests
+    {
+        private static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
+
+        [Fact]
+        public void Hub_LoadsRegisteredAddins_AndRegistersOnceServiceRuns()
+        {
+            using (var machine = new Machine())
+            {
+                var hub = machine.Hub(registered: false);
+                Assert.Contains("Starting addin processor weave", hub.Output);
+                Assert.Contains("Starting addin processor authority", hub.Output);
+                Assert.Contains("Starting addin processor trim", hub.Output);
+                Assert.Contains("Unable to load addin processor for pathway", hub.Output);
+                Assert.DoesNotContain("Successfully registered", hub.Output);
+
+                var service = machine.Service();
+                Assert.True(hub.WaitFor("Successfully registered with ElroZo Service"), hub.Output);
+                Assert.True(service.WaitFor("Registering hub controller " + ControlPipe), service.Output);
+            }
+        }
+
+        [Fact]
+        public void Hub_RoutesToTargetAddin_AndRepliesOrErrs()
+        {
+            using (var machine = new Machine())
+            using (var queue = MessageQueue.GetCurrentUserQueue())
+            {
+                machine.Hub(registered: false);
+                var init = new Message
+                {
+                    Target = "authority",
+                    Content = new ClientMessage { Command = "init", Payload = new JObject { ["launch"] = Path.Combine(Machine.Root, "stubs", "ulaunch") } }
+                };
+                dynamic reply = queue.SendAsync(init).Result;
+                Assert.Equal(SessionInfo.SessionId, (int)reply.sessionid);
+
+                var pathway = new Message { Target = "pathway", Content = new ClientMessage { Command = "init" } };
+                var error = Assert.Throws<AggregateException>(() => queue.SendAsync(pathway).Wait());
+                Assert.Equal("ElroZo.Core.BadHandler is not currently available", error.InnerException.Message);
+            }
+        }
+
+        [Fact]
+        public void Hub_ControlPipe_ReloadPingExit()
+        {
+            using (var machine = new Machine())
+            {
+                var hub = machine.Hub(registered: false);
+                Directory.Delete(Path.Combine(machine.Addins, "trim"), true);
+                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(hub.WaitFor("Un-registered addin elrozo.addin.trim"), hub.Output);
+
+                machine.InstallRegistry();
+                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(hub.WaitFor("Installed addins changed, now 5 addins registered"), hub.Output);
+
+                Assert.True(Machine.SendToPipe(ControlPipe, "ping"));
+                Assert.True(hub.WaitFor("Application ping requested"), hub.Output);
+                Assert.True(Machine.SendToPipe(ControlPipe, "exit"));
+                hub.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void HubControl_StartsCoreFromRegistryLocation()
+        {
+            // Mono's named mutexes outlive their handles: a process sees ElroZo "running" from its
+            // second IsRunning on, so Startup is called once here.
+            Assert.Equal(Machine.Bin, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Renvotor\ElroZo\Core").GetValue("Location"));
+            Assert.True(new HubControl().Startup());
+            // The started hub answers on its control pipe, and exits when told to.
+            Assert.True(Machine.SendToPipe(ControlPipe, "exit"));
+            Thread.Sleep(3000);
+        }
+    }
+}
