@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using ElroZo.Api;
@@ -87,9 +88,9 @@ namespace ElroZo.Tests
         }
 
         /// <summary>The Weave page stand-in, linked to its hub.</summary>
-        public RunningProgram Page(string url, string title = "")
+        public RunningProgram Page(string url, string title = null)
         {
-            var page = Start("mono", $"{Bin}/WeaveBrowser.exe {url} \"{title}\"");
+            var page = Start("mono", $"{Bin}/WeaveBrowser.exe {url}" + (title == null ? "" : $" \"{title}\""));
             Assert.True(page.WaitFor("\"command\":\"connected\""), page.Output);
             return page;
         }
@@ -195,6 +196,14 @@ namespace ElroZo.Tests
                 Thread.Sleep(100);
             }
             return true;
+        }
+
+        /// <summary>The first line of output that holds the text, as JSON, once it has come.</summary>
+        public Newtonsoft.Json.Linq.JObject Line(string text, int seconds = 30)
+        {
+            Assert.True(WaitFor(text, seconds), "no " + text + " in: " + Output);
+            var line = Output.Split('\n').First(l => l.Contains(text));
+            return Newtonsoft.Json.Linq.JObject.Parse(line.Substring(line.IndexOf('{')));
         }
 
         public int WaitForExit(int seconds = 30)
