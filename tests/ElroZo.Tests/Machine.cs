@@ -73,7 +73,7 @@ namespace ElroZo.Tests
         /// <summary>The service, started as the README says, with its pipe server up.</summary>
         public RunningProgram Service()
         {
-            var service = Start("mono-service", $"--debug -l:{Dir}/service.lock {Bin}/ElroZo.Service.exe");
+            var service = Start("mono-service", $"--debug -l:{Dir}/service-{Guid.NewGuid():N}.lock {Bin}/ElroZo.Service.exe");
             Assert.True(service.WaitFor("Starting hub service named pipe server"), service.Output);
             return service;
         }

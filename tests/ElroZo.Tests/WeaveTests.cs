@@ -157,15 +157,11 @@ namespace ElroZo.Tests
                     Assert.True(hub.WaitFor("\"command\":\"com.renvotor.authority.Get\""), hub.Output);
 
                     // A page registered with a title: its window is raised and focused instead.
-                    Form window = null;
-                    var ui = new Thread(() =>
+                    UiThread.Invoke(() =>
                     {
-                        window = new Form { Text = "Weave Map - test browser" };
-                        window.Shown += (sender, e) => new Form { Text = "cover" }.Show();
-                        Application.Run(window);
+                        new Form { Text = "Weave Map - test browser" }.Show();
+                        new Form { Text = "cover" }.Show();
                     });
-                    ui.SetApartmentState(ApartmentState.STA);
-                    ui.Start();
                     machine.Page("http://weave.test/titled", "Weave Map");
                     Assert.Equal(0, machine.Start("xdotool", "search --sync --name ^cover$ windowfocus --sync").WaitForExit());
                     request.Url = "http://weave.test/titled";
@@ -175,7 +171,7 @@ namespace ElroZo.Tests
                     var focus = machine.Start("xdotool", "getwindowfocus getwindowname");
                     focus.WaitForExit();
                     Assert.Equal("Weave Map - test browser", focus.Output.Trim());
-                    window.Invoke((MethodInvoker)(() => Application.ExitThread()));
+                    UiThread.Invoke(() => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close()));
                 }
             }
         }
