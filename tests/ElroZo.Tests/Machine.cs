@@ -32,17 +32,20 @@ namespace ElroZo.Tests
 
         static Machine()
         {
-            var x = new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24 -nolisten tcp");
-            var display = new RunningProgram(x);
-            Thread.Sleep(1500);
-            x = new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 120 --height 24");
-            x.EnvironmentVariables["DISPLAY"] = Display;
-            var tray = new RunningProgram(x);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            if (!File.Exists("/tmp/.X11-unix/X" + Display.Substring(1)))
             {
-                tray.Dispose();
-                display.Dispose();
-            };
+                var x = new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24 -nolisten tcp");
+                var display = new RunningProgram(x);
+                Thread.Sleep(1500);
+                x = new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 120 --height 24");
+                x.EnvironmentVariables["DISPLAY"] = Display;
+                var tray = new RunningProgram(x);
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+                {
+                    tray.Dispose();
+                    display.Dispose();
+                };
+            }
 
             Local = new Machine();
             Environment.SetEnvironmentVariable("DISPLAY", Display);
