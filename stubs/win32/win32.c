@@ -13,41 +13,55 @@
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
 
-/* kernel32: the debug output is standard error. */
+/* kernel32: the debug output is standard error, one write a line so that threads' lines stay whole. */
+
+static void WriteLine(const char *text, size_t length)
+{
+    char *line = malloc(length + 1);
+    if (line == NULL) return;
+    memcpy(line, text, length);
+    line[length] = '\n';
+    ssize_t written = write(2, line, length + 1);
+    (void)written;
+    free(line);
+}
 
 void OutputDebugStringW(const uint16_t *message)
 {
     if (message == NULL) return;
+    size_t count = 0;
+    while (message[count]) count++;
+    char *text = malloc(count * 3 + 1), *out = text;
+    if (text == NULL) return;
     for (; *message; message++) {
         uint32_t c = *message;
         if (c >= 0xD800 && c < 0xDC00 && message[1] >= 0xDC00 && message[1] < 0xE000) {
             c = 0x10000 + ((c - 0xD800) << 10) + (*++message - 0xDC00);
         }
         if (c < 0x80) {
-            fputc((int)c, stderr);
+            *out++ = (char)c;
         } else if (c < 0x800) {
-            fputc(0xC0 | (c >> 6), stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
+            *out++ = (char)(0xC0 | (c >> 6));
+            *out++ = (char)(0x80 | (c & 0x3F));
         } else if (c < 0x10000) {
-            fputc(0xE0 | (c >> 12), stderr);
-            fputc(0x80 | ((c >> 6) & 0x3F), stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
+            *out++ = (char)(0xE0 | (c >> 12));
+            *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
+            *out++ = (char)(0x80 | (c & 0x3F));
         } else {
-            fputc(0xF0 | (c >> 18), stderr);
-            fputc(0x80 | ((c >> 12) & 0x3F), stderr);
-            fputc(0x80 | ((c >> 6) & 0x3F), stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
+            *out++ = (char)(0xF0 | (c >> 18));
+            *out++ = (char)(0x80 | ((c >> 12) & 0x3F));
+            *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
+            *out++ = (char)(0x80 | (c & 0x3F));
         }
     }
-    fputc('\n', stderr);
-    fflush(stderr);
+    WriteLine(text, (size_t)(out - text));
+    free(text);
 }
 
 void OutputDebugString(const char *message)
 {
     if (message == NULL) return;
-    fprintf(stderr, "%s\n", message);
-    fflush(stderr);
+    WriteLine(message, strlen(message));
 }
 
 void OutputDebugStringA(const char *message)

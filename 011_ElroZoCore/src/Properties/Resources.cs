@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Globalization;
 using System.Resources;
 
 namespace ElroZo.Core.Properties
@@ -9,26 +8,13 @@ namespace ElroZo.Core.Properties
     /// </summary>
     internal class Resources
     {
-        private static ResourceManager _resourceManager;
-
-        internal static ResourceManager ResourceManager
-        {
-            get
-            {
-                if (_resourceManager == null)
-                {
-                    _resourceManager = new ResourceManager("ElroZo.Core.Properties.Resources", typeof(Resources).Assembly);
-                }
-                return _resourceManager;
-            }
-        }
-
-        internal static CultureInfo Culture { get; set; }
+        private static readonly ResourceManager ResourceManager =
+            new ResourceManager("ElroZo.Core.Properties.Resources", typeof(Resources).Assembly);
 
         /// <summary>The icon shown while the hub is registered with the service.</summary>
-        internal static Icon AppIcon => (Icon)ResourceManager.GetObject("AppIcon", Culture);
+        internal static Icon AppIcon => (Icon)ResourceManager.GetObject("AppIcon");
 
         /// <summary>The icon shown while the hub is not registered with the service.</summary>
-        internal static Icon UnregisteredAppIcon => (Icon)ResourceManager.GetObject("UnregisteredAppIcon", Culture);
+        internal static Icon UnregisteredAppIcon => (Icon)ResourceManager.GetObject("UnregisteredAppIcon");
     }
 }
