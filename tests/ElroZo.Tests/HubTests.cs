@@ -11,7 +11,6 @@ namespace ElroZo.Tests
     /// <summary>ElroZo.Core's hub: start, routing, its control pipe; and ElroZo.Api's calls into it.</summary>
     public class HubTests
     {
-        private static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
 
         [Fact]
         public void Hub_LoadsRegisteredAddins_AndRegistersOnceServiceRuns()
@@ -27,7 +26,7 @@ namespace ElroZo.Tests
 
                 var service = machine.Service();
                 Assert.True(hub.WaitFor("Successfully registered with ElroZo Service"), hub.Output);
-                Assert.True(service.WaitFor("Registering hub controller " + ControlPipe), service.Output);
+                Assert.True(service.WaitFor("Registering hub controller " + Machine.ControlPipe), service.Output);
             }
         }
 
@@ -59,16 +58,16 @@ namespace ElroZo.Tests
             {
                 var hub = machine.Hub(registered: false);
                 Directory.Delete(Path.Combine(machine.Addins, "trim"), true);
-                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.True(hub.WaitFor("Un-registered addin elrozo.addin.trim"), hub.Output);
 
                 machine.InstallRegistry();
-                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.True(hub.WaitFor("Installed addins changed, now 5 addins registered"), hub.Output);
 
-                Assert.True(Machine.SendToPipe(ControlPipe, "ping"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "ping"));
                 Assert.True(hub.WaitFor("Application ping requested"), hub.Output);
-                Assert.True(Machine.SendToPipe(ControlPipe, "exit"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
                 hub.WaitForExit();
             }
         }
@@ -81,7 +80,7 @@ namespace ElroZo.Tests
             Assert.Equal(Machine.Bin, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Renvotor\ElroZo\Core").GetValue("Location"));
             Assert.True(new HubControl().Startup());
             // The started hub answers on its control pipe, and exits when told to.
-            Assert.True(Machine.SendToPipe(ControlPipe, "exit"));
+            Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
             Thread.Sleep(3000);
         }
     }

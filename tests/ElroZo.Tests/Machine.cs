@@ -25,6 +25,9 @@ namespace ElroZo.Tests
         public static readonly string Bin = Path.Combine(Root, "bin");
         public const string Display = ":93";
 
+        /// <summary>The hub's control pipe, as the hub names it for this user.</summary>
+        public static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
+
         /// <summary>This test process's own registry, for the parts that tests run in-process.</summary>
         public static readonly Machine Local;
 

@@ -10,7 +10,6 @@ namespace ElroZo.Tests
     /// <summary>ElroZo.Service: its add-in services, hub registration, messages, reload and exit.</summary>
     public class ServiceTests
     {
-        private static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
 
         [Fact]
         public void Service_StartsAddinServices_AndTakesRegisterPingUnregister()
@@ -22,11 +21,11 @@ namespace ElroZo.Tests
                 Assert.Contains("Web socket server registered", service.Output);
 
                 var hub = machine.Hub();
-                Assert.True(service.WaitFor("Registering hub controller " + ControlPipe + " with service"), service.Output);
+                Assert.True(service.WaitFor("Registering hub controller " + Machine.ControlPipe + " with service"), service.Output);
                 Assert.True(HubControl.SendToService("ping"), "ping");
 
-                Assert.True(HubControl.SendToService("unregister " + ControlPipe), "unregister");
-                Assert.True(service.WaitFor("Un-registering hub controller " + ControlPipe));
+                Assert.True(HubControl.SendToService("unregister " + Machine.ControlPipe), "unregister");
+                Assert.True(service.WaitFor("Un-registering hub controller " + Machine.ControlPipe));
                 // An unregistered hub is no longer told to reload.
                 Assert.True(HubControl.SendToService("reload"));
                 Assert.True(service.WaitFor("Reloading hub service"));
@@ -74,7 +73,7 @@ namespace ElroZo.Tests
 
                 Assert.True(HubControl.SendToService("exit"));
                 hub.WaitForExit();
-                Assert.Contains("Notifing registered hub " + ControlPipe, service.Output);
+                Assert.Contains("Notifing registered hub " + Machine.ControlPipe, service.Output);
                 // Mono's service host keeps its process once the service has stopped.
                 Assert.True(service.WaitFor("ElroZo.Service: Stopped"), service.Output);
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 51270));

@@ -126,7 +126,7 @@ namespace ElroZo.Tests
                 Assert.Equal(new[] { "Hide Icon", "About", "Exit" }, tray.Menu);
                 tray.Click("Exit");
                 Assert.True(tray.Ended);
-                Assert.True(service.WaitFor("Un-registering hub controller elrozo_control_" + SessionInfo.UserName), service.Output);
+                Assert.True(service.WaitFor("Un-registering hub controller " + Machine.ControlPipe), service.Output);
             }
         }
 

@@ -13,7 +13,6 @@ namespace ElroZo.Tests
     /// <summary>The weave service and add-in, the authority add-in and AuthorityWeave.</summary>
     public class WeaveTests
     {
-        private static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
         private static readonly string Launcher = Path.Combine(Machine.Root, "stubs", "ulaunch");
 
         /// <summary>What the weave service first says to a page of the user.</summary>
@@ -69,10 +68,10 @@ namespace ElroZo.Tests
                 Assert.Equal(1, (int)connected["payload"]["version"]["major"]);
 
                 Directory.Delete(Path.Combine(machine.Addins, "trim"), true);
-                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.Equal("trim", (string)page.Line("\"command\":\"addinremoved\"")["payload"]["name"]);
                 machine.InstallRegistry();
-                Assert.True(Machine.SendToPipe(ControlPipe, "reload"));
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.Equal("trim", (string)page.Line("\"command\":\"addinadded\"")["payload"]["name"]);
             }
         }
