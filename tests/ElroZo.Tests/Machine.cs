@@ -191,8 +191,6 @@ namespace ElroZo.Tests
             }
         }
 
-        public bool HasExited => _process.HasExited;
-
         public bool WaitFor(string text, int seconds = 30)
         {
             var until = DateTime.Now.AddSeconds(seconds);
