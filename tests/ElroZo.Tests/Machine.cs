@@ -35,25 +35,37 @@ namespace ElroZo.Tests
 
         static Machine()
         {
-            if (!File.Exists("/tmp/.X11-unix/X" + Display.Substring(1)))
+            // A socket file left by an ended display is no display: ask the display itself. The
+            // display and its notification area end when this process ends, killed or not, as
+            // their shell's input then closes.
+            if (!DisplayAnswers())
             {
-                var x = new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24 -nolisten tcp");
-                var display = new RunningProgram(x);
-                Thread.Sleep(1500);
-                x = new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 120 --height 24");
+                var x = new ProcessStartInfo("sh", "-c \"Xvfb " + Display + " -screen 0 1024x768x24 -nolisten tcp & x=$!; " +
+                    "until xdotool getdisplaygeometry; do sleep 0.5; done; " +
+                    "trayer --edge top --align right --widthtype pixel --width 120 --height 24 & t=$!; " +
+                    "cat > /dev/null; kill $t $x\"");
                 x.EnvironmentVariables["DISPLAY"] = Display;
-                var tray = new RunningProgram(x);
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+                new RunningProgram(x);
+                for (var tries = 0; tries < 60 && !DisplayAnswers(); tries++)
                 {
-                    tray.Dispose();
-                    display.Dispose();
-                };
+                    Thread.Sleep(500);
+                }
             }
 
             Local = new Machine();
             Environment.SetEnvironmentVariable("DISPLAY", Display);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Local.Registry);
             Environment.SetEnvironmentVariable("HOME", Local.Home);
+        }
+
+        private static bool DisplayAnswers()
+        {
+            var info = new ProcessStartInfo("xdotool", "getdisplaygeometry");
+            info.EnvironmentVariables["DISPLAY"] = Display;
+            using (var xdotool = new RunningProgram(info))
+            {
+                return xdotool.WaitForExit() == 0;
+            }
         }
 
         public Machine()

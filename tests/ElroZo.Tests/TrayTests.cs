@@ -220,16 +220,29 @@ namespace ElroZo.Tests
                 {
                     Assert.NotNull(Machine.Local);
                     var ready = new ManualResetEvent(false);
+                    Exception failure = null;
                     Current = new Thread(() =>
                     {
-                        _invoker = new Control();
-                        _invoker.CreateControl();
-                        ready.Set();
+                        try
+                        {
+                            _invoker = new Control();
+                            _invoker.CreateControl();
+                        }
+                        catch (Exception e)
+                        {
+                            failure = e;
+                            return;
+                        }
+                        finally
+                        {
+                            ready.Set();
+                        }
                         Application.Run();
                     }) { IsBackground = true };
                     Current.SetApartmentState(ApartmentState.STA);
                     Current.Start();
                     ready.WaitOne();
+                    Assert.Null(failure);
                 }
             }
             return (T)_invoker.Invoke(function);
