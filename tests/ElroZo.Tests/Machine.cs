@@ -36,14 +36,14 @@ namespace ElroZo.Tests
         static Machine()
         {
             // A socket file left by an ended display is no display: ask the display itself. The
-            // display and its notification area end when this process ends, killed or not, as
-            // their shell's input then closes.
+            // display and its notification area end once this process has ended, killed or not:
+            // their shell watches it.
             if (!DisplayAnswers())
             {
                 var x = new ProcessStartInfo("sh", "-c \"Xvfb " + Display + " -screen 0 1024x768x24 -nolisten tcp & x=$!; " +
                     "until xdotool getdisplaygeometry; do sleep 0.5; done; " +
                     "trayer --edge top --align right --widthtype pixel --width 120 --height 24 & t=$!; " +
-                    "cat > /dev/null; kill $t $x\"");
+                    "while kill -0 $PPID 2> /dev/null; do sleep 1; done; kill $t $x\"");
                 x.EnvironmentVariables["DISPLAY"] = Display;
                 new RunningProgram(x);
                 for (var tries = 0; tries < 60 && !DisplayAnswers(); tries++)
