@@ -11,7 +11,6 @@ namespace ElroZo.Tests
     /// <summary>ElroZo.Core's hub: start, routing, its control pipe; and ElroZo.Api's calls into it.</summary>
     public class HubTests
     {
-
         [Fact]
         public void Hub_LoadsRegisteredAddins_AndRegistersOnceServiceRuns()
         {
@@ -40,7 +39,7 @@ namespace ElroZo.Tests
                 var init = new Message
                 {
                     Target = "authority",
-                    Content = new ClientMessage { Command = "init", Payload = new JObject { ["launch"] = Path.Combine(Machine.Root, "stubs", "ulaunch") } }
+                    Content = new ClientMessage { Command = "init", Payload = new JObject { ["launch"] = Machine.Launcher } }
                 };
                 dynamic reply = queue.SendAsync(init).Result;
                 Assert.Equal(SessionInfo.SessionId, (int)reply.sessionid);

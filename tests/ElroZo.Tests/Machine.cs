@@ -25,6 +25,9 @@ namespace ElroZo.Tests
         public static readonly string Bin = Path.Combine(Root, "bin");
         public const string Display = ":93";
 
+        /// <summary>The stand-in for Authority's launcher.</summary>
+        public static readonly string Launcher = Path.Combine(Root, "stubs", "ulaunch");
+
         /// <summary>The hub's control pipe, as the hub names it for this user.</summary>
         public static readonly string ControlPipe = "elrozo_control_" + SessionInfo.UserName;
 

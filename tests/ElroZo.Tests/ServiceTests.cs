@@ -10,7 +10,6 @@ namespace ElroZo.Tests
     /// <summary>ElroZo.Service: its add-in services, hub registration, messages, reload and exit.</summary>
     public class ServiceTests
     {
-
         [Fact]
         public void Service_StartsAddinServices_AndTakesRegisterPingUnregister()
         {
@@ -45,7 +44,7 @@ namespace ElroZo.Tests
                 {
                     ["target"] = "authority",
                     ["source"] = "elrozo_resp_servicetest",
-                    ["content"] = new JObject { ["command"] = "init", ["payload"] = new JObject { ["launch"] = Path.Combine(Machine.Root, "stubs", "ulaunch") } },
+                    ["content"] = new JObject { ["command"] = "init", ["payload"] = new JObject { ["launch"] = Machine.Launcher } },
                     ["header"] = new JObject { ["userName"] = SessionInfo.UserName, ["sessionId"] = 0, ["messageid"] = "m1" }
                 };
                 Assert.True(Machine.SendToPipe("elrozo.service", message.ToString()));

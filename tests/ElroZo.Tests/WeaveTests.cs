@@ -13,8 +13,6 @@ namespace ElroZo.Tests
     /// <summary>The weave service and add-in, the authority add-in and AuthorityWeave.</summary>
     public class WeaveTests
     {
-        private static readonly string Launcher = Path.Combine(Machine.Root, "stubs", "ulaunch");
-
         /// <summary>What the weave service first says to a page of the user.</summary>
         private static JObject AskService(string userid)
         {
@@ -98,7 +96,7 @@ namespace ElroZo.Tests
                 machine.Service();
                 var hub = machine.Hub();
                 var page = machine.Page("http://weave.test/map");
-                page.Send("{\"target\":\"authority\",\"source\":\"weave\",\"command\":\"init\",\"payload\":{\"launch\":\"" + Launcher + "\"}}");
+                page.Send("{\"target\":\"authority\",\"source\":\"weave\",\"command\":\"init\",\"payload\":{\"launch\":\"" + Machine.Launcher + "\"}}");
                 var response = page.Line("\"type\":\"response\"");
                 Assert.Equal(SessionInfo.SessionId, (int)response["payload"]["sessionid"]);
 
