@@ -9,7 +9,7 @@ using System.Threading;
 using ElroZo.Api;
 using Xunit;
 
-// The pipe names and the ports from 51270 are per machine: one test at a time.
+// The pipe names and the ports 51270/51271 are per machine: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElroZo.Tests

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using ElroZo.Api;
@@ -35,16 +34,12 @@ namespace ElroZo.Tests
                 machine.Service();
                 Assert.Equal("ElroZo user component is not running", (string)AskService("anonymous")["message"]);
 
-                // The hub listens on 51271, or on the next free port: under Linux, the port that
-                // an ended hub closed its pages' connections on stays taken for a while.
-                var hub = machine.Hub();
-                var port = int.Parse(Regex.Match(hub.Output, "Web socket server registered on port (\\d+)").Groups[1].Value);
-                Assert.InRange(port, 51271, 51279);
+                machine.Hub();
                 var anonymous = AskService("anonymous");
                 Assert.Equal("switch", (string)anonymous["command"]);
-                Assert.Equal(port, (int)anonymous["payload"]["port"]);
+                Assert.Equal(51271, (int)anonymous["payload"]["port"]);
                 Assert.Equal(SessionInfo.UserName, (string)anonymous["payload"]["userid"]);
-                Assert.Equal(port, (int)AskService(SessionInfo.UserName.ToUpper())["payload"]["port"]);
+                Assert.Equal(51271, (int)AskService(SessionInfo.UserName.ToUpper())["payload"]["port"]);
                 Assert.Equal("A ElroZo user component is not running for the user nobody", (string)AskService("nobody")["message"]);
 
                 // A second user's hub: an anonymous page can no longer be placed.
