@@ -78,9 +78,17 @@ namespace ElroZo.Tests
             // second IsRunning on, so Startup is called once here.
             Assert.Equal(Machine.Bin, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Renvotor\ElroZo\Core").GetValue("Location"));
             Assert.True(new HubControl().Startup());
-            // The started hub answers on its control pipe, and exits when told to.
-            Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
-            Thread.Sleep(3000);
+            bool HubRuns() => Machine.Local.Start("pgrep", "-f bin/ElroZo.Core.exe").WaitForExit() == 0;
+            Assert.True(HubRuns());
+            // The started hub answers on its control pipe, and exits when told to. Until it has
+            // made its pipe, the name can still lead to the pipe of a tray test's hub in this
+            // process, which is never closed: the exit is sent until the hub has gone.
+            for (var tries = 0; tries < 30 && HubRuns(); tries++)
+            {
+                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
+                Thread.Sleep(1000);
+            }
+            Assert.False(HubRuns());
         }
     }
 }
