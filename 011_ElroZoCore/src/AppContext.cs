@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using System.Diagnostics;
+using System.Threading;
 using System.Windows.Forms;
 using ElroZo.Core.Properties;
 
@@ -14,6 +15,7 @@ namespace ElroZo.Core
     {
         private readonly NotifyIcon trayIcon;
         private readonly Hub _hub;
+        private readonly SynchronizationContext _ui;
 
         //
         // Constructor for component
@@ -43,18 +45,33 @@ namespace ElroZo.Core
                 ContextMenu = new ContextMenu(menu),
                 Visible = IsIconVisible()
             };
+            // Under Mono the tray icon is a window of this thread: the hub raises its events on
+            // its own threads, so the icon is changed here, not there.
+            _ui = SynchronizationContext.Current;
+        }
+
+        private void OnUiThread(Action action)
+        {
+            if (_ui == null) action();
+            else _ui.Post(state => action(), null);
         }
 
         private void OnHubRegistered(object sender, EventArgs e)
         {
-            trayIcon.Icon = Resources.AppIcon;
-            trayIcon.Text = "Connected to the ElroZo Service";
+            OnUiThread(() =>
+            {
+                trayIcon.Icon = Resources.AppIcon;
+                trayIcon.Text = "Connected to the ElroZo Service";
+            });
         }
 
         private void OnHubUnregistered(object sender, EventArgs e)
         {
-            trayIcon.Icon = Resources.UnregisteredAppIcon;
-            trayIcon.Text = "Not connected to ElroZo Service";
+            OnUiThread(() =>
+            {
+                trayIcon.Icon = Resources.UnregisteredAppIcon;
+                trayIcon.Text = "Not connected to ElroZo Service";
+            });
         }
 
         private void OnHubShutdown(object sender, EventArgs e)
