@@ -142,13 +142,13 @@ namespace ElroZo.Api
             var addins = new List<AddinRegistration>();
 
             var key = @"SOFTWARE\Renvotor\ElroZo\Addins";
-            var addinsKey = Registry.LocalMachine.OpenSubKey(key);
+            using var addinsKey = Registry.LocalMachine.OpenSubKey(key);
             if (addinsKey != null)
             {
                 var keyNames = addinsKey.GetSubKeyNames();
                 foreach (var keyName in keyNames)
                 {
-                    var addinKey = addinsKey.OpenSubKey(keyName);
+                    using var addinKey = addinsKey.OpenSubKey(keyName);
                     if (addinKey != null)
                     {
                         var location = addinKey.GetValue("LOCATION") as string;

@@ -83,6 +83,7 @@ namespace ElroZo.Api
         {
             if (disposing)
             {
+                _cancellationTokenSource.Cancel();
                 _cancellationTokenSource.Dispose();
                 _messageQueue.Dispose();
             }
@@ -94,8 +95,8 @@ namespace ElroZo.Api
             {
                 message.Header = new MessageHeader();
             }
-            message.Header.Add("sessionId", _sessionId);
-            message.Header.Add("userName", _userName);
+            message.Header["sessionId"] = _sessionId;
+            message.Header["userName"] = _userName;
 
             if (message.Content != null)
             {
@@ -150,12 +151,18 @@ namespace ElroZo.Api
             var pipeTimeoutCancelSource = new CancellationTokenSource();
             var pipeTimeoutCancelToken = pipeTimeoutCancelSource.Token;
 
+            // Only this process's user and the session's user, whose hub answers, may write the
+            // response.
             var pipeSecurity = new PipeSecurity();
-            var rule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                PipeAccessRights.ReadWrite, AccessControlType.Allow);
-            pipeSecurity.AddAccessRule(rule);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                var rule = new PipeAccessRule(WindowsIdentity.GetCurrent().User,
+                    PipeAccessRights.ReadWrite, AccessControlType.Allow);
+                pipeSecurity.AddAccessRule(rule);
+                pipeSecurity.AddAccessRule(new PipeAccessRule(new NTAccount(_userName), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            }
 
-            var pipe = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
+            using var pipe = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 
             try
@@ -182,7 +189,11 @@ namespace ElroZo.Api
                 }
 
                 _log.Message($"Waiting for response from {_target} for {name}");
-                await pipe.WaitForConnectionAsync(pipeTimeoutToken);
+                // Ends at the timeout, or when this queue is disposed; where the wait does not
+                // watch the token (Mono), by closing the pipe.
+                using var waitSource = CancellationTokenSource.CreateLinkedTokenSource(pipeTimeoutToken, token);
+                using var cancelRegistration = waitSource.Token.Register(() => pipe.Dispose());
+                await pipe.WaitForConnectionAsync(waitSource.Token);
                 _log.Message($"Have response for from {_target} for {name}");
                 try
                 {
@@ -231,7 +242,7 @@ namespace ElroZo.Api
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception) when (pipeTimeoutToken.IsCancellationRequested || token.IsCancellationRequested)
             {
                 _log.Message("Cancelled response named pipe server");
                 if (pipeTimeoutToken.IsCancellationRequested)

@@ -100,7 +100,7 @@ namespace ElroZo.Api
                 NativeMethods.WTSQuerySessionInformation(IntPtr.Zero, WTS_CURRENT_SESSION, NativeMethods.WTS_INFO_CLASS.WTSClientProtocolType, out bufferType, out strLen);
 
                 // Protocol type 0 means a console connection, not a remote one.
-                if (strLen > 0 && Marshal.ReadInt32(bufferType) == 0)
+                if (strLen > 0 && Marshal.ReadInt16(bufferType) == 0)
                 //No RDP Connection
                 {
                     IntPtr bufferValue = IntPtr.Zero;

@@ -90,7 +90,7 @@ int WTSQuerySessionInformation(void *server, int session, int infoClass, void **
         const char *id = getenv("XDG_SESSION_ID");
         if (infoClass == WTSSessionId && id != NULL) *value = atoi(id);
         *buffer = value;
-        *bytes = sizeof(int32_t);
+        *bytes = infoClass == WTSClientProtocolType ? sizeof(uint16_t) : sizeof(int32_t);
         return 1;
     }
     return 0;
