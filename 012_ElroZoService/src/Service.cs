@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
@@ -47,7 +48,7 @@ namespace ElroZo.Service
             _log.Message("Starting");
             base.OnStart(args);
             _addinRegistry.Startup();
-            _pipeTask = Task.Factory.StartNew(NamedPipeServer, _tokenSource.Token, _tokenSource.Token);
+            _pipeTask = Task.Factory.StartNew(NamedPipeServer, _tokenSource.Token, _tokenSource.Token).Unwrap();
             _log.Message("Started");
         }
 
@@ -115,7 +116,7 @@ namespace ElroZo.Service
                 try
                 {
                     var assembly = Assembly.LoadFrom(addin.Location);
-                    var ns = addin.Namespace ?? "ElroZo.Addin." + Thread.CurrentThread.CurrentCulture.TextInfo.ToTitleCase(addin.Name);
+                    var ns = addin.Namespace ?? "ElroZo.Addin." + CultureInfo.InvariantCulture.TextInfo.ToTitleCase(addin.Name);
                     return assembly.CreateInstance(ns + ".Service") as IService;
                 }
                 catch (Exception ex)
@@ -131,7 +132,7 @@ namespace ElroZo.Service
             return null;
         }
 
-        private async void NamedPipeServer(object obj)
+        private async Task NamedPipeServer(object obj)
         {
             _log.Message("Starting hub service named pipe server");
 
@@ -141,8 +142,10 @@ namespace ElroZo.Service
             var par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
             ps.AddAccessRule(par);
 
-            var pipe = new NamedPipeServerStream("elrozo.service", PipeDirection.In, 1, PipeTransmissionMode.Byte,
+            using var pipe = new NamedPipeServerStream("elrozo.service", PipeDirection.In, 1, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
+            // Cancelling also ends a wait for a client where the wait does not watch the token (Mono).
+            using var cancelRegistration = token.Register(() => pipe.Dispose());
             while (!token.IsCancellationRequested)
             {
                 try
@@ -160,7 +163,16 @@ namespace ElroZo.Service
                         // alright, we're connected; get the message
                         var stringStream = new StreamString(pipe);
                         var message = stringStream.ReadString();
-                        if ("exit".Equals(message))
+                        // Once it has written, the caller is known: only an administrator may stop
+                        // or reload the service, and a user speaks only for their own hub.
+                        var caller = pipe.GetImpersonationUserName();
+                        var isAdministrator = false;
+                        pipe.RunAsClient(() => isAdministrator = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
+                        if (("exit".Equals(message) || "reload".Equals(message)) && !isAdministrator)
+                        {
+                            _log.Message("Refused " + message + " from " + caller);
+                        }
+                        else if ("exit".Equals(message))
                         {
                             _log.Message("Service exit requested");
                             if (pipe.IsConnected) pipe.Disconnect();
@@ -179,7 +191,12 @@ namespace ElroZo.Service
                         }
                         else if (!"ping".Equals(message))
                         {
-                            if (message.StartsWith("register "))
+                            if ((message.StartsWith("register ") || message.StartsWith("unregister ")) &&
+                                !message.Substring(message.IndexOf(' ') + 1).Equals("elrozo_control_" + caller, StringComparison.OrdinalIgnoreCase))
+                            {
+                                _log.Message("Refused " + message + " from " + caller);
+                            }
+                            else if (message.StartsWith("register "))
                             {
                                 _log.Message("Application register requested");
                                 var name = message.Substring(9);
@@ -200,6 +217,11 @@ namespace ElroZo.Service
                                 // pull the user and session IDs from the dynamic header and remove them from the dynamic header
                                 Object userNameObject = header["userName"];
                                 Object sessionIdObject = header["sessionId"];
+                                if (!caller.Equals(userNameObject.ToString(), StringComparison.OrdinalIgnoreCase))
+                                {
+                                    _log.Message("Refused message for " + userNameObject + " from " + caller);
+                                    continue;
+                                }
                                 header.Remove("userName");
                                 header.Remove("sessionId");
 
@@ -213,12 +235,16 @@ namespace ElroZo.Service
                             }
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        _log.Message("Unable to handle named pipe message", ex);
+                    }
                     finally
                     {
                         if (pipe.IsConnected) pipe.Disconnect();
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception) when (token.IsCancellationRequested)
                 {
                     _log.Message("Cancelled hub service named pipe server");
                 }
