@@ -92,6 +92,10 @@ namespace ElroZo.Addin.Weave
                     this.getRegistrationByUrl(url, out registration);
                 }
 
+                // A request found or launched by its url may come without a header: give it one
+                // for the weaveid and targetid.
+                if (header == null && url != null) request.Header = header = new MessageHeader();
+
                 // If no registration, then launch browser to load up new browser/url and get a registration
                 if (registration == null && url != null)
                 {
@@ -507,15 +511,9 @@ namespace ElroZo.Addin.Weave
 
                 this._token = token;
 
-                this._addinRegistry.AddinRegistered += (sender, args) =>
-                {
-                    OnAddinAdded(args.Registration);
-                };
+                this._addinRegistry.AddinRegistered += OnAddinRegistered;
 
-                this._addinRegistry.AddinUnregistered += (sender, args) =>
-                {
-                    OnAddinRemoved(args.Registration);
-                };
+                this._addinRegistry.AddinUnregistered += OnAddinUnregistered;
             }
 
             ~WeaveWebSocketBehavior()
@@ -523,6 +521,16 @@ namespace ElroZo.Addin.Weave
                 this._log.Message("Destroyed");
             }
 
+
+            private void OnAddinRegistered(object sender, AddinEventArgs args)
+            {
+                OnAddinAdded(args.Registration);
+            }
+
+            private void OnAddinUnregistered(object sender, AddinEventArgs args)
+            {
+                OnAddinRemoved(args.Registration);
+            }
 
             private void OnAddinAdded(AddinRegistration addin)
             {
@@ -637,9 +645,11 @@ namespace ElroZo.Addin.Weave
                     };
                 }
 
-                var clientList = new WeaveClientRegistration[this._registrations.Count];
+                // Values is a snapshot, so a page that registers meanwhile can't overflow the list.
+                var clients = this._registrations.Values;
+                var clientList = new WeaveClientRegistration[clients.Count];
                 i = 0;
-                foreach (var client in this._registrations.Values)
+                foreach (var client in clients)
                 {
                     if (client.Url == null) continue;
 
@@ -700,8 +710,12 @@ namespace ElroZo.Addin.Weave
             {
                 var clientId = this.Context.QueryString["clientid"];
 
+                // A closed page hears of no more add-ins.
+                this._addinRegistry.AddinRegistered -= OnAddinRegistered;
+                this._addinRegistry.AddinUnregistered -= OnAddinUnregistered;
+
                 BrowserRegistration exRegistration;
-                this._registrations.TryRemove(clientId, out exRegistration);
+                if (clientId != null) this._registrations.TryRemove(clientId, out exRegistration);
                 
                 this._log.Message("Client disconnected " + clientId);
                 this._log.Message(string.Format("Session count {0}", Sessions.Count));

@@ -20,6 +20,7 @@ namespace ElroZo.Addin.Weave
         private readonly Logger _log = LoggerFactory.Create("Weave.Service");
         private WebSocketServer _webSocketServer;
         private Task _pipeTask;
+        private CancellationTokenSource _pipeTokenSource;
         private readonly ConcurrentDictionary<string, int> _registrations = new ConcurrentDictionary<string, int>();
 
         public void Startup(BlockingCollection<Message> hubQueue, AddinRegistry addinRegistry, CancellationToken token)
@@ -32,13 +33,15 @@ namespace ElroZo.Addin.Weave
                                                                                                           addinRegistry,
                                                                                                           token));
             _webSocketServer.Start();
-            _pipeTask = Task.Factory.StartNew(NamedPipeServer, token, token);
+            _pipeTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+            _pipeTask = Task.Factory.StartNew(NamedPipeServer, _pipeTokenSource.Token, _pipeTokenSource.Token).Unwrap();
             _log.Message("Web socket server registered");
         }
 
         public void Shutdown()
         {
             _webSocketServer?.Stop();
+            _pipeTokenSource?.Cancel();
             try
             {
                 Task.WaitAll(new[] { _pipeTask }, 5000);
@@ -49,7 +52,7 @@ namespace ElroZo.Addin.Weave
             }
         }
 
-        private async void NamedPipeServer(object obj)
+        private async Task NamedPipeServer(object obj)
         {
             _log.Message("Starting elrozo service named pipe server");
             var token = (CancellationToken) obj;
@@ -57,8 +60,10 @@ namespace ElroZo.Addin.Weave
             var security = new PipeSecurity();
             var rule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
             security.AddAccessRule(rule);
-            var pipe = new NamedPipeServerStream(WeaveServiceRequest.ServicePipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
+            using var pipe = new NamedPipeServerStream(WeaveServiceRequest.ServicePipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                                                  PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null);
+            // Cancelling also ends a wait for a client where the wait does not watch the token (Mono).
+            using var cancelRegistration = token.Register(() => pipe.Dispose());
             while (!token.IsCancellationRequested)
             {
                 try
@@ -74,7 +79,13 @@ namespace ElroZo.Addin.Weave
                         var payload = streamString.ReadString();
                         _log.Message("Named pipe JSON message: " + payload);
                         var request = JsonConvert.DeserializeObject<WeaveServiceRequest>(payload);
-                        if (request.Type == WeaveServiceRequest.Register)
+                        // A user registers only their own hub.
+                        var caller = pipe.GetImpersonationUserName();
+                        if (!caller.Equals(request.UserId, StringComparison.OrdinalIgnoreCase))
+                        {
+                            _log.Message("Refused " + request.Type + " of " + request.UserId + " from " + caller);
+                        }
+                        else if (request.Type == WeaveServiceRequest.Register)
                         {
                             RegisterElroZo(request.UserId, request.Port);
                         }
@@ -82,6 +93,10 @@ namespace ElroZo.Addin.Weave
                         {
                             UnregisterElroZo(request.UserId);
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Message("Unable to handle named pipe message", ex);
                     }
                     finally
                     {
@@ -93,7 +108,7 @@ namespace ElroZo.Addin.Weave
                         }
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception) when (token.IsCancellationRequested)
                 {
                     _log.Message("Cancelled elrozo service named pipe server");
                 }
@@ -103,7 +118,7 @@ namespace ElroZo.Addin.Weave
 
         private void RegisterElroZo(string userid, int port)
         {
-            _registrations.TryAdd(userid.ToLower(), port);
+            _registrations[userid.ToLower()] = port;
         }
 
         private void UnregisterElroZo(string userid)
