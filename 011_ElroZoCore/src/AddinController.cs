@@ -44,11 +44,11 @@ namespace ElroZo.Core
 
         /// <summary>
         /// The factory calls this after Shutdown, so the worker has had up to 5 s to stop before
-        /// its queue is disposed.
+        /// its queue is disposed; a worker still running then keeps its queue.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && (_queueTask == null || _queueTask.IsCompleted))
             {
                 _incomingQueue.Dispose();
             }

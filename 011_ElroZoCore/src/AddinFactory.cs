@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -138,10 +139,10 @@ namespace ElroZo.Core
                 try
                 {
                     var assembly = Assembly.LoadFrom(addin.Location);
-                    // Namespace plus ".Addin". Without a namespace, the current culture
+                    // Namespace plus ".Addin". Without a namespace, the invariant culture
                     // title-cases the name: "mail" gives "ElroZo.Addin.Mail.Addin", while an
                     // all-capitals name like "SMS" is left unchanged.
-                    var typeName = (addin.Namespace ?? "ElroZo.Addin." + Thread.CurrentThread.CurrentCulture.TextInfo.ToTitleCase(addin.Name)) + ".Addin";
+                    var typeName = (addin.Namespace ?? "ElroZo.Addin." + CultureInfo.InvariantCulture.TextInfo.ToTitleCase(addin.Name)) + ".Addin";
                     processor = assembly.CreateInstance(typeName) as IAddin;
                 }
                 catch (Exception e)

@@ -83,8 +83,8 @@ namespace ElroZo.Core
             // which it casts back from object. Cancelling before a task starts means that task
             // never runs.
             this._queueTask = Task.Factory.StartNew(QueueProcessor, _token, _token);
-            this._controlTask = Task.Factory.StartNew(ControlPipeServer, _token, _token);
-            this._userTask = Task.Factory.StartNew(UserPipeServer, _token, _token);
+            this._controlTask = Task.Factory.StartNew(ControlPipeServer, _token, _token).Unwrap();
+            this._userTask = Task.Factory.StartNew(UserPipeServer, _token, _token).Unwrap();
             this._registerTask = Task.Factory.StartNew(RegisterHub, _token, _token);
             _log.Message("Started");
         }
@@ -128,12 +128,13 @@ namespace ElroZo.Core
             var token = (CancellationToken)obj;
             var controlPipeName = GetControlPipeName();
             // Retries once per second until registration succeeds. If cancellation comes first,
-            // the loop exits, but the lines after it still log success and raise HubRegistered.
+            // the hub never registered.
             while (!token.IsCancellationRequested)
             {
                 if (HubControl.SendToService($"register {controlPipeName}")) break;
                 Thread.Sleep(1000);
             }
+            if (token.IsCancellationRequested) return;
             _log.Message("Successfully registered with ElroZo Service");
             _isRegistered = true;
             OnHubRegistered(new EventArgs());
@@ -187,8 +188,9 @@ namespace ElroZo.Core
         {
             _log.Message("Starting message queue processor");
             var token = (CancellationToken)obj;
-            // Take throws OperationCanceledException when the token is cancelled. The catch only
-            // logs it, and the loop condition then ends the loop.
+            // Take throws OperationCanceledException when the token is cancelled, and
+            // InvalidOperationException once the queue is completed. The catches only log them,
+            // and the loop condition then ends the loop.
             while (!token.IsCancellationRequested && !_messageQueue.IsCompleted)
             {
                 try
@@ -213,6 +215,10 @@ namespace ElroZo.Core
                         _controllerFactory.Submit(message);
                     }
                 }
+                catch (InvalidOperationException)
+                {
+                    _log.Message("Cancelled message queue processor");
+                }
                 catch (OperationCanceledException)
                 {
                     _log.Message("Cancelled message queue processor");
@@ -229,7 +235,7 @@ namespace ElroZo.Core
             return $"elrozo_control_{user}";
         }
 
-        private async void ControlPipeServer(object obj)
+        private async Task ControlPipeServer(object obj)
         {
             _log.Message("Starting hub control named pipe server");
 
@@ -253,7 +259,7 @@ namespace ElroZo.Core
 
 
             // We allow one connection.
-            var pipe = new NamedPipeServerStream(
+            using var pipe = new NamedPipeServerStream(
                 controlPipeName,
                 PipeDirection.In,
                 1,
@@ -262,6 +268,8 @@ namespace ElroZo.Core
                 4096,
                 4096,
                 Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
+            // Cancelling also ends a wait for a client where the wait does not watch the token (Mono).
+            using var cancelRegistration = token.Register(() => pipe.Dispose());
 
             // One pipe instance is reused. After each client is disconnected, the loop waits for
             // the next one.
@@ -296,10 +304,11 @@ namespace ElroZo.Core
                                     _log.Message("Disconnected client pipe");
                                 }
                                 _isRegistered = false;
-                                // Shutdown runs on this loop's own thread and cancels the token,
-                                // so the loop ends after the finally block. _isRegistered is
-                                // cleared first, so UnregisterHub skips telling the service.
-                                Shutdown();
+                                // Shutdown runs on a separate task, as it waits for this loop to
+                                // end, and cancels the token, so the loop ends after the finally
+                                // block. _isRegistered is cleared first, so UnregisterHub skips
+                                // telling the service.
+                                Task.Run(() => Shutdown());
                                 break;
 
                             case "reload":
@@ -329,7 +338,7 @@ namespace ElroZo.Core
                         }
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception) when (token.IsCancellationRequested)
                 {
                     _log.Message("Cancelled hub control named pipe server");
                 }
@@ -337,7 +346,7 @@ namespace ElroZo.Core
             _log.Message("Stopped hub control named pipe server");
         }
 
-        private async void UserPipeServer(object obj)
+        private async Task UserPipeServer(object obj)
         {
             _log.Message("Starting hub user named pipe server");
 
@@ -368,7 +377,7 @@ namespace ElroZo.Core
             // thread then we're limited to one job in flight, and so we
             // ensure that any additional jobs are queued in the connection
             // queue. 
-            var pipe = new NamedPipeServerStream(
+            using var pipe = new NamedPipeServerStream(
                 userPipeName,
                 PipeDirection.In,
                 1,
@@ -377,6 +386,8 @@ namespace ElroZo.Core
                 4096,
                 4096,
                 Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
+            // Cancelling also ends a wait for a client where the wait does not watch the token (Mono).
+            using var cancelRegistration = token.Register(() => pipe.Dispose());
 
             while (!token.IsCancellationRequested)
             {
@@ -398,12 +409,15 @@ namespace ElroZo.Core
                         var readString = new StreamString(pipe);
                         var message = readString.ReadString();
                         _log.Message($"User pipe JSON message: {message}");
-                        // Null or unparsable JSON is not caught here. An exception other than a
-                        // cancellation escapes this async void method.
-                        var addinMessage = Newtonsoft.Json.JsonConvert.DeserializeObject<Message>(message);
+                        var addinMessage = Newtonsoft.Json.JsonConvert.DeserializeObject<Message>(message) ?? throw new Newtonsoft.Json.JsonSerializationException("Empty message");
                         // If the queue already has CompleteAdding set, TryAdd throws. Otherwise
                         // the message is dropped when there is no room within 2000 ms.
                         _log.Message(_messageQueue.TryAdd(addinMessage, 2000, token) ? "Message sent to hub message queue" : "Unable to send message to hub message queue");
+                    }
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
+                    {
+                        // Unparsable JSON, or a message after shutdown began, is dropped.
+                        _log.Message("Unable to handle user pipe message", ex);
                     }
                     finally
                     {
@@ -415,7 +429,7 @@ namespace ElroZo.Core
                         }
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception) when (token.IsCancellationRequested)
                 {
                     _log.Message("Cancelled hub user named pipe server");
                 }

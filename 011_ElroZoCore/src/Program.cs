@@ -7,6 +7,7 @@ namespace ElroZo.Core
 {
     class Program
     {
+        private static readonly Logger _log = LoggerFactory.Create("ElroZo.Core");
         static Mutex mutex;
 
         [STAThread]
@@ -42,16 +43,12 @@ namespace ElroZo.Core
 
         static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
-            // The message is formatted but never written anywhere, so UI-thread exceptions are
-            // discarded.
-            var log = $"Weave(ElroZo): {e.Exception.Message}";
+            _log.Message("Weave(ElroZo)", e.Exception);
         }
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            // ExceptionObject may not be an Exception, in which case the "as" cast gives null and
-            // reading .Message throws.
-            var log = $"Weave(ElroZo): {(e.ExceptionObject as Exception).Message}";
+            _log.Message($"Weave(ElroZo): {(e.ExceptionObject as Exception)?.Message ?? e.ExceptionObject}");
         }
     }
 }

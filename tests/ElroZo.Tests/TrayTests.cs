@@ -25,8 +25,8 @@ namespace ElroZo.Tests
         }
 
         /// <summary>
-        /// A hub and its AppContext on the UI thread, joined as Program.Main joins them. A process
-        /// can start one hub only (its pipe servers stay), so most trays load only the add-ins.
+        /// A hub and its AppContext on the UI thread, joined as Program.Main joins them. A started
+        /// hub takes the user's pipes, so most trays load only the add-ins.
         /// </summary>
         private sealed class Tray : IDisposable
         {
