@@ -44,21 +44,20 @@ namespace TrimWeave
                                     // Assign the handler to the event. This will allow us to specify a hard path to the SDK
                                     AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => AssemblyResolveEventHandler(sender, e, pathToSdkDll);
 
-                                    // The finally block below deletes the parameter file and
-                                    // exits with 0. Environment.Exit runs no finally block, so
-                                    // exit codes 1 and 2 leave the file in place.
+                                    // The finally block below deletes the parameter file; the
+                                    // exit code is set here and taken after it.
                                     DisplayTrim(inputName, installPath, log);
                                 }
                                 else
                                 {
                                     log.Message("Unable to locate HP.HPTRIM.SDK.dll at " + installPath);
-                                    Environment.Exit(1);
+                                    Environment.ExitCode = 1;
                                 }
                             }
                             else
                             {
                                 log.Message("Unable to locate Trim install directory");
-                                Environment.Exit(2);
+                                Environment.ExitCode = 2;
                             }
                         }
                         finally
@@ -67,8 +66,8 @@ namespace TrimWeave
                             // The parameter file is deleted whether the search succeeded or threw,
                             // so a file is only ever read once.
                             File.Delete(inputName);
-                            Environment.Exit(0);
                         }
+                        Environment.Exit(Environment.ExitCode);
                     }
                 }
 
@@ -159,7 +158,7 @@ namespace TrimWeave
         private static string fixId(string id)
         {
             // Sometimes extra quotes get added, so filter them out.
-            while (id.StartsWith("\"") && id.EndsWith("\""))
+            while (id.Length > 1 && id.StartsWith("\"") && id.EndsWith("\""))
             {
                 id = id.Substring(1, id.Length - 2);
             }

@@ -18,9 +18,8 @@ namespace TrimWeave
         }
 
         /// <summary>
-        /// Failures inside the inner try are logged and swallowed, so the caller still exits
-        /// normally. The version check above it is outside that try, so its exception reaches the
-        /// caller.
+        /// Failures inside the inner try are logged and reach the caller, as does the version
+        /// check's exception above it.
         /// </summary>
         public void Send(string dbid, string field, List<string> ids)
         {
@@ -31,9 +30,9 @@ namespace TrimWeave
 
             Log.Message("Obtaining Trim software version");
             String versionNumber = TrimApplication.SoftwareVersion;
-            // Only the major version is compared, so 8.x passes even though the message names 9.x.
+            // Only the major version is compared: 9.x or later passes.
             // A version string without a numeric first part throws FormatException.
-            if (Int32.Parse(versionNumber.Split('.')[0]) < 8)
+            if (Int32.Parse(versionNumber.Split('.')[0]) < 9)
             {
                 Log.Message("This version of Weave Trim Link only supports version 9.x of HPE Content Manager");
                 Log.Message("It will not work with version " + versionNumber);
@@ -201,6 +200,7 @@ namespace TrimWeave
             catch (Exception e)
             {
                 Log.Message("Error " + e.Message);
+                throw;
             }
         }
     }
