@@ -128,12 +128,12 @@ namespace ElroZo.Addin.Pathway
                 {
                     var ids = MakeIdsBatch("QURY", payload.level, payload.ids);
 
-                    // The query command goes first, with its own "1" field and "Y" flag, followed
-                    // by the id batches built above.
-                    Submit(pathway,
+                    // The query command goes first, with its own "1" field and "Y" flag, followed,
+                    // if it succeeded, by the id batches built above.
+                    if (Submit(pathway,
                         $"GIS,WEAVE,QURY,1,{payload.level},,Y,{payload.query}",
-                        failure);
-                    Submit(pathway, ids, failure);
+                        failure))
+                        Submit(pathway, ids, failure);
                 },
                 failure);
         }
@@ -145,10 +145,10 @@ namespace ElroZo.Addin.Pathway
                     var ids = MakeIdsBatch("QRYO", payload.level, payload.ids);
 
                     // Same order as DoQuery: the query command first, then the id batches.
-                    Submit(pathway,
+                    if (Submit(pathway,
                         $"GIS,WEAVE,QRYO,1,{payload.level},,Y,{payload.query}",
-                        failure);
-                    Submit(pathway, ids, failure);
+                        failure))
+                        Submit(pathway, ids, failure);
                 },
                 failure);
         }
