@@ -23,7 +23,7 @@ namespace ElroZo.Addin.Trim {
             _log.Message("Obtaining Trim software version");
             string software = TrimApplication.SoftwareVersion;
             int version = int.Parse(software.Split('.')[0]);
-            if (version < 8) {
+            if (version < 9) {
                 _log.Message($"This version of Weave Trim Link only supports version 9.x of HPE Content Manager");
                 _log.Message($"It will not work with version {software}");
                 throw new Exception("HPE Content Manager 9.x or later required");
@@ -147,6 +147,7 @@ namespace ElroZo.Addin.Trim {
                 }
             } catch (Exception exception) {
                 _log.Message($"Error {exception.Message}");
+                throw;
             }
         }
     }

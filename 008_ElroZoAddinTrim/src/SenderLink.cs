@@ -41,9 +41,9 @@ namespace ElroZo.Addin.Trim
             TrimApplicationBase.TrimBinariesLoadPath = _path;
             _log.Message("Obtaining Trim software version");
             string version = TrimApplication.SoftwareVersion;
-            // Only the major part of the version is compared. Any major number below 8 is rejected
+            // Only the major part of the version is compared. Any major number below 9 is rejected
             // here, before the try block, so this exception reaches the caller.
-            if (int.Parse(version.Split('.')[0]) < 8)
+            if (int.Parse(version.Split('.')[0]) < 9)
             {
                 _log.Message("This version of Weave Trim Link only supports version 9.x of HPE Content Manager");
                 _log.Message("It will not work with version " + version);
@@ -271,8 +271,9 @@ namespace ElroZo.Addin.Trim
             }
             catch (Exception ex)
             {
-                // Any failure after the version checks is only logged, and Send returns normally.
+                // Any failure after the version checks is logged and reaches the caller.
                 _log.Message("Error " + ex.Message);
+                throw;
             }
         }
 
