@@ -86,7 +86,7 @@ namespace ElroZoProclaim
 
 			_log.Message(string.Format("Extracted {0} Ids from xml", ids.Length));
 
-			var queue = new MessageQueue("");
+			var queue = _queue;
 			// The "ids" array may hold null entries for VALUE elements without a Value attribute.
 			var data = new Dictionary<string, object>(2) { { "entity", entity }, { "ids", ids } };
 
