@@ -35,7 +35,11 @@ namespace ElroZo.Tests
             using (var machine = new Machine())
             using (var queue = MessageQueue.GetCurrentUserQueue())
             {
-                machine.Hub(registered: false);
+                var hub = machine.Hub(registered: false);
+                // An empty or unparsable message on the user pipe is dropped and the hub goes on.
+                Assert.True(Machine.SendToPipe(MessageQueue.GetCurrentUserQueueName(), ""));
+                Assert.True(Machine.SendToPipe(MessageQueue.GetCurrentUserQueueName(), "not json"));
+                Assert.True(hub.WaitFor("Unable to handle user pipe message"), hub.Output);
                 var init = new Message
                 {
                     Target = "authority",
@@ -80,14 +84,14 @@ namespace ElroZo.Tests
             Assert.True(new HubControl().Startup());
             bool HubRuns() => Machine.Local.Start("pgrep", "-f bin/ElroZo.Core.exe").WaitForExit() == 0;
             Assert.True(HubRuns());
-            // The started hub answers on its control pipe, and exits when told to. Until it has
-            // made its pipe, the name can still lead to the pipe of a tray test's hub in this
-            // process, which is never closed: the exit is sent until the hub has gone.
+            // The started hub answers on its control pipe, and exits when told to.
+            var sent = false;
             for (var tries = 0; tries < 30 && HubRuns(); tries++)
             {
-                Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
+                sent = sent || Machine.SendToPipe(Machine.ControlPipe, "exit");
                 Thread.Sleep(1000);
             }
+            Assert.True(sent);
             Assert.False(HubRuns());
         }
     }

@@ -38,8 +38,13 @@ namespace ElroZo.Tests
             using (var machine = new Machine())
             using (var reply = new NamedPipeServerStream("elrozo_resp_servicetest", PipeDirection.In))
             {
-                machine.Service();
+                var service = machine.Service();
                 machine.Hub();
+                // A message that is no JSON, or has no user in its header, is refused and the
+                // service goes on.
+                Assert.True(Machine.SendToPipe("elrozo.service", "not json"));
+                Assert.True(Machine.SendToPipe("elrozo.service", "{\"target\":\"authority\",\"header\":{\"sessionId\":0}}"));
+                Assert.True(service.WaitFor("Unable to handle named pipe message"), service.Output);
                 var message = new JObject
                 {
                     ["target"] = "authority",

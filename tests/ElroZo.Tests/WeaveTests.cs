@@ -31,8 +31,11 @@ namespace ElroZo.Tests
         {
             using (var machine = new Machine())
             {
-                machine.Service();
+                var service = machine.Service();
                 Assert.Equal("ElroZo user component is not running", (string)AskService("anonymous")["message"]);
+                // A request that is no JSON is refused and the service goes on.
+                Assert.True(Machine.SendToPipe("elrozoservice", "not json"));
+                Assert.True(service.WaitFor("Unable to handle named pipe message"), service.Output);
 
                 machine.Hub();
                 var anonymous = AskService("anonymous");
@@ -42,10 +45,21 @@ namespace ElroZo.Tests
                 Assert.Equal(51271, (int)AskService(SessionInfo.UserName.ToUpper())["payload"]["port"]);
                 Assert.Equal("A ElroZo user component is not running for the user nobody", (string)AskService("nobody")["message"]);
 
-                // A second user's hub: an anonymous page can no longer be placed.
-                Assert.True(Machine.SendToPipe("elrozoservice", "{\"type\":\"register\",\"userid\":\"other\",\"port\":51299}"));
+                // A second user's hub registers as that user: an anonymous page can no longer be
+                // placed. Windows lets every user reach the pipe; here its socket is opened to them.
+                Assert.Equal(0, machine.Start("chmod", "a+w /tmp/CoreFxPipe_elrozoservice").WaitForExit());
+                var register = Path.Combine(machine.Dir, "register.pl");
+                File.WriteAllText(register, "use IO::Socket::UNIX; my $s = IO::Socket::UNIX->new(Peer => '/tmp/CoreFxPipe_elrozoservice') or die;\n" +
+                    "my $m = '{\"type\":\"register\",\"userid\":\"nobody\",\"port\":51299}'; print $s pack('n', length $m) . $m;\n");
+                Assert.Equal(0, machine.Start("runuser", "-u nobody -- perl " + register).WaitForExit());
                 Thread.Sleep(500);
                 Assert.Equal("User must be authenticated", (string)AskService("anonymous")["message"]);
+                Assert.Equal(51299, (int)AskService("nobody")["payload"]["port"]);
+
+                // A hub that comes again on another port without unregistering: pages go there.
+                Assert.True(Machine.SendToPipe("elrozoservice", "{\"type\":\"register\",\"userid\":\"" + SessionInfo.UserName + "\",\"port\":51298}"));
+                Thread.Sleep(500);
+                Assert.Equal(51298, (int)AskService(SessionInfo.UserName)["payload"]["port"]);
             }
         }
 
@@ -55,7 +69,10 @@ namespace ElroZo.Tests
             using (var machine = new Machine())
             {
                 machine.Service();
-                machine.Hub();
+                var hub = machine.Hub();
+                // A page that has closed hears of no more add-ins, nor makes others hear twice.
+                machine.Page("http://weave.test/closed").Dispose();
+                Assert.True(hub.WaitFor("WeaveAddin.WebSocket: Client disconnected"), hub.Output);
                 var page = machine.Page("http://weave.test/map?layer=1");
                 var connected = page.Line("\"command\":\"connected\"");
                 Assert.Equal(new[] { "authority", "pathway", "proclaim", "trim", "weave" },
@@ -68,9 +85,36 @@ namespace ElroZo.Tests
                 Directory.Delete(Path.Combine(machine.Addins, "trim"), true);
                 Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.Equal("trim", (string)page.Line("\"command\":\"addinremoved\"")["payload"]["name"]);
+                Thread.Sleep(1000);
+                Assert.Single(page.Output.Split('\n'), l => l.Contains("\"command\":\"addinremoved\""));
                 machine.InstallRegistry();
                 Assert.True(Machine.SendToPipe(Machine.ControlPipe, "reload"));
                 Assert.Equal("trim", (string)page.Line("\"command\":\"addinadded\"")["payload"]["name"]);
+            }
+        }
+
+        [Fact]
+        public void WeaveAddin_MessageWithoutHeader_GoesToPageOfItsUrl_OrLaunchesOne()
+        {
+            using (var machine = new Machine())
+            {
+                machine.Service();
+                var hub = machine.Hub();
+                var page = machine.Page("http://weave.test/map");
+                var weaveid = (string)page.Line("\"command\":\"connected\"")["header"]["weaveid"];
+                var other = machine.Page("http://weave.test/other");
+                // A page's message for another page's URL, with no header.
+                string ForWeave(string url) =>
+                    "{\"target\":\"weave\",\"source\":\"authority\",\"command\":\"com.renvotor.authority.Get\",\"url\":\"" + url + "\"}";
+
+                other.Send(ForWeave("http://weave.test/map"));
+                Assert.Equal(weaveid, (string)page.Line("com.renvotor.authority.Get")["header"]["targetid"]);
+
+                other.Send(ForWeave("http://weave.test/launched"));
+                Assert.True(hub.WaitFor("Browser has started"), hub.Output);
+                var launched = hub.Line("{\"source\":\"authority\",\"header\":{\"weaveid\"");
+                Assert.Equal((string)launched["header"]["weaveid"], (string)launched["header"]["targetid"]);
+                Assert.NotEqual(weaveid, (string)launched["header"]["targetid"]);
             }
         }
 
