@@ -72,6 +72,10 @@ namespace ElroZo.Tests
                 Assert.True(hub.WaitFor("Application ping requested"), hub.Output);
                 Assert.True(Machine.SendToPipe(Machine.ControlPipe, "exit"));
                 hub.WaitForExit();
+                // Shutdown waits for the pipe loops to end.
+                var output = hub.Output;
+                Assert.InRange(output.IndexOf("Stopped hub user named pipe server"), 0, output.IndexOf("Application shuutting down"));
+                Assert.InRange(output.IndexOf("Stopped hub control named pipe server"), 0, output.IndexOf("Application shuutting down"));
             }
         }
 
