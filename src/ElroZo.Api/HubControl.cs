@@ -46,10 +46,10 @@ namespace ElroZo.Api
             get
             {
                 var mutexName = "ElroZo_" + SessionInfo.UserName;
-                bool ignored;
-                using (new Mutex(true, mutexName, out ignored))
+                bool createdNew;
+                using (new Mutex(true, mutexName, out createdNew))
                 {
-                    return !ignored;
+                    return !createdNew;
                 }
             }
         }

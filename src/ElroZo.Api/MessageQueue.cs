@@ -141,10 +141,8 @@ namespace ElroZo.Api
             return await DoWork(message, name, _token);
         }
 
-        private async Task<dynamic> DoWork(Message message, string name, object obj)
+        private async Task<dynamic> DoWork(Message message, string name, CancellationToken token)
         {
-            var token = (CancellationToken) obj;
-
             var pipeTimeoutSource = new CancellationTokenSource();
             var pipeTimeoutToken = pipeTimeoutSource.Token;
 

@@ -97,7 +97,7 @@ namespace ElroZo.Api
             WTSClientAddress,
             WTSClientDisplay,
             /// <summary>
-            /// Read as a 32-bit value from the returned buffer; 0 means a console session.
+            /// Read as a 16-bit value from the returned buffer; 0 means a console session.
             /// </summary>
             WTSClientProtocolType,
             WTSIdleTime,

@@ -54,8 +54,7 @@ namespace ElroZo.Api
                 NativeMethods.WTSQuerySessionInformation(IntPtr.Zero, session, NativeMethods.WTS_INFO_CLASS.WTSUserName, out buffer, out strLen);
                 if (strLen > 0)
                 {
-                    var user = Marshal.PtrToStringAnsi(buffer);
-                    return user;
+                    return Marshal.PtrToStringAnsi(buffer);
                 }
             }
             finally
@@ -75,8 +74,7 @@ namespace ElroZo.Api
                 NativeMethods.WTSQuerySessionInformation(IntPtr.Zero, WTS_CURRENT_SESSION, NativeMethods.WTS_INFO_CLASS.WTSUserName, out buffer, out strLen);
                 if (strLen > 0)
                 {
-                    var user = Marshal.PtrToStringAnsi(buffer);
-                    return user;
+                    return Marshal.PtrToStringAnsi(buffer);
                 }
             }
             finally

@@ -26,30 +26,30 @@ namespace ElroZo.Api
         {
             // End of stream before a full length prefix yields null, distinct from an empty
             // message.
-            var len = _ioStream.ReadByte();
-            if ( len < 0 )
+            var high = _ioStream.ReadByte();
+            if ( high < 0 )
             {
                 return null;
             }
 
-            var len2 = _ioStream.ReadByte();
-            if ( len2 < 0 )
+            var low = _ioStream.ReadByte();
+            if ( low < 0 )
             {
                 return null;
             }
 
             // Big-endian prefix: bytes 0x01 0x2C give 1*256+44 = 300.
-            var len3 = len * 256 + len2;
-            if ( len3 == 0 )
+            var length = high * 256 + low;
+            if ( length == 0 )
             {
                 return "";
             }
 
-            byte[] inBuffer = new byte[len3];
+            byte[] inBuffer = new byte[length];
             var offset = 0;
-            while ( offset < len3 )
+            while ( offset < length )
             {
-                var read = _ioStream.Read( inBuffer, offset, len3 - offset );
+                var read = _ioStream.Read( inBuffer, offset, length - offset );
                 if ( read <= 0 )
                 {
                     // A stream that ends early leaves the rest of the buffer as zero bytes, which
@@ -59,8 +59,7 @@ namespace ElroZo.Api
                 offset += read;
             }
 
-            var instring = _streamEncoding.GetString( inBuffer );
-            return instring;
+            return _streamEncoding.GetString( inBuffer );
         }
 
         [DebuggerStepThrough]
@@ -72,7 +71,7 @@ namespace ElroZo.Api
             // UTF-8 character.
             if ( len > UInt16.MaxValue )
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             _ioStream.WriteByte( (byte)(len / 256) );
             _ioStream.WriteByte( (byte)(len & 255) );
