@@ -58,44 +58,44 @@ namespace ElroZo.Core
 
         private void OnAddinRegistered(object sender, AddinRegistry.AddinEventArgs e)
         {
-            var existing = e.Registration;
+            var registration = e.Registration;
             // The name is the key, so a second registration with the same name is rejected and
             // logged, and the first one stays.
-            if (_registrations.TryAdd(existing.Name, existing))
+            if (_registrations.TryAdd(registration.Name, registration))
             {
-                _log.Message("Registered addin " + existing.Name);
-                var processor = CreateAddin(existing);
+                _log.Message("Registered addin " + registration.Name);
+                var processor = CreateAddin(registration);
                 // Null means the type was not found or does not implement IAddin. A missing file
                 // or a load error instead yields a BadHandler, which still gets a controller that
                 // replies with errors.
                 if (processor != null)
                 {
-                    if (_addins.TryAdd(existing.Name, processor))
+                    if (_addins.TryAdd(registration.Name, processor))
                     {
                         // if processor supports lifecycle then start up
                         if (processor is IAddinLifecycle lifecycle)
                         {
-                            _log.Message("Starting addin processor " + existing.Name);
+                            _log.Message("Starting addin processor " + registration.Name);
                             // Lifecycle startup runs before AddinCreated, so the addin is started
                             // before its controller begins sending it messages.
                             lifecycle.Startup(_queue, _registry, _token);
                         }
 
-                        OnAddinCreated(new AddinEventArgs { Addin = processor, Registration = existing });
+                        OnAddinCreated(new AddinEventArgs { Addin = processor, Registration = registration });
                     }
                     else
                     {
-                        _log.Message("Unable to register addin processor " + existing.Name);
+                        _log.Message("Unable to register addin processor " + registration.Name);
                     }
                 }
                 else
                 {
-                    _log.Message("Processor for " + existing.Name + " is not the correct type");
+                    _log.Message("Processor for " + registration.Name + " is not the correct type");
                 }
             }
             else
             {
-                _log.Message("Unable to register addin $" + existing.Name);
+                _log.Message("Unable to register addin " + registration.Name);
             }
         }
 
@@ -126,7 +126,7 @@ namespace ElroZo.Core
             }
             else
             {
-                _log.Message("Unable to un-register addin $" + e.Registration.Name);
+                _log.Message("Unable to un-register addin " + e.Registration.Name);
             }
         }
 

@@ -116,7 +116,7 @@ namespace ElroZo.Core
             // Unregistering runs only after the register loop has been waited on, so a late ping
             // or re-register is less likely to flip _isRegistered back to true.
             UnregisterHub();
-            _log.Message("Application shuutting down");
+            _log.Message("Application shutting down");
             OnHubShutdown(new EventArgs());
             // Gives HubShutdown handlers half a second before this method returns.
             Thread.Sleep(500);
@@ -144,7 +144,7 @@ namespace ElroZo.Core
             {
                 if (_isRegistered)
                 {
-                    if (!HubControl.SendToService($"ping"))
+                    if (!HubControl.SendToService("ping"))
                     {
                         _log.Message("Lost connection to ElroZo Service");
                         _isRegistered = false;

@@ -74,8 +74,8 @@ namespace ElroZo.Tests
                 hub.WaitForExit();
                 // Shutdown waits for the pipe loops to end.
                 var output = hub.Output;
-                Assert.InRange(output.IndexOf("Stopped hub user named pipe server"), 0, output.IndexOf("Application shuutting down"));
-                Assert.InRange(output.IndexOf("Stopped hub control named pipe server"), 0, output.IndexOf("Application shuutting down"));
+                Assert.InRange(output.IndexOf("Stopped hub user named pipe server"), 0, output.IndexOf("Application shutting down"));
+                Assert.InRange(output.IndexOf("Stopped hub control named pipe server"), 0, output.IndexOf("Application shutting down"));
             }
         }
 
