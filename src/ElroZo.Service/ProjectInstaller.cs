@@ -21,24 +21,24 @@ namespace ElroZo.Service
         {
             InitializeComponent();
 
-            this.BeforeInstall += serviceInstaller1_BeforeInstall;
-            this.AfterInstall += serviceInstaller1_AfterInstall;
-            this.BeforeUninstall += serviceInstaller1_BeforeUninstall;
+            this.BeforeInstall += ProjectInstaller_BeforeInstall;
+            this.AfterInstall += ProjectInstaller_AfterInstall;
+            this.BeforeUninstall += ProjectInstaller_BeforeUninstall;
         }
 
-        private void serviceInstaller1_BeforeInstall(object sender, InstallEventArgs e)
+        private void ProjectInstaller_BeforeInstall(object sender, InstallEventArgs e)
         {
             new ElroZo.Api.HubControl().Shutdown();
             StopTheService();
         }
 
-        private void serviceInstaller1_BeforeUninstall(object sender, InstallEventArgs e)
+        private void ProjectInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
             new ElroZo.Api.HubControl().Shutdown();
             StopTheService();
         }
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void ProjectInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
             StartTheService();
             EnableWebSocketForEdge();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
@@ -138,12 +137,12 @@ namespace ElroZo.Service
 
             var token = (CancellationToken) obj;
 
-            var ps = new PipeSecurity();
-            var par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
-            ps.AddAccessRule(par);
+            var pipeSecurity = new PipeSecurity();
+            var pipeAccessRule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
+            pipeSecurity.AddAccessRule(pipeAccessRule);
 
             using var pipe = new NamedPipeServerStream("elrozo.service", PipeDirection.In, 1, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
+                PipeOptions.Asynchronous, 4096, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
             // Cancelling also ends a wait for a client where the wait does not watch the token (Mono).
             using var cancelRegistration = token.Register(() => pipe.Dispose());
             while (!token.IsCancellationRequested)
@@ -212,7 +211,7 @@ namespace ElroZo.Service
                             {
                                 _log.Message("Named pipe JSON message: " + message);
                                 var msg = JsonConvert.DeserializeObject<Message>(message);
-                                var header = (Dictionary<string, object>)msg.Header;
+                                var header = msg.Header;
 
                                 // pull the user and session IDs from the dynamic header and remove them from the dynamic header
                                 Object userNameObject = header["userName"];
@@ -261,8 +260,7 @@ namespace ElroZo.Service
         private void UnregisterHub(string name)
         {
             _log.Message("Un-registering hub controller " + name + " with service");
-            string dummy;
-            _hubs.TryRemove(name, out dummy);
+            _hubs.TryRemove(name, out _);
         }
 
         private void ShutdownHubs()
@@ -308,7 +306,7 @@ namespace ElroZo.Service
                     try
                     {
                         _log.Message("Connecting to " + name);
-                        client.Connect(0x7d0);
+                        client.Connect(2000);
                         var stringStream = new StreamString(client);
                         _log.Message("Writing " + cmd);
                         stringStream.WriteString(cmd);
