@@ -66,17 +66,16 @@ namespace ElroZo.Addin.Weave
                     Header = request.Header
                 };
 
-                var wp = JsonConvert.SerializeObject(response);
-                this._log.Message("Sending JSON error to browser " + wp);
-                this._webSocketServer.WebSocketServices.Broadcast(wp);
+                var json = JsonConvert.SerializeObject(response);
+                this._log.Message("Sending JSON error to browser " + json);
+                this._webSocketServer.WebSocketServices.Broadcast(json);
             }
             else if (request.Content != null)
             {
                 this._log.Message("Processing Content request");
 
                 var header = request.Header;
-                var url = request.Url;
-                url = url?.Trim();
+                var url = request.Url?.Trim();
 
                 BrowserRegistration registration = null;
 
@@ -84,12 +83,12 @@ namespace ElroZo.Addin.Weave
                 if (header != null && header.TryGetValue("targetid", out weaveid))
                 {
                     this._log.Message(string.Format("Looking for client registration based on targetId {0}", weaveid));
-                    this.getRegistrationById(weaveid as string, out registration);
+                    this.GetRegistrationById(weaveid as string, out registration);
                 }
                 else if (url != null)
                 {
                     this._log.Message("Looking for client registration based on url " + url);
-                    this.getRegistrationByUrl(url, out registration);
+                    this.GetRegistrationByUrl(url, out registration);
                 }
 
                 // A request found or launched by its url may come without a header: give it one
@@ -135,9 +134,9 @@ namespace ElroZo.Addin.Weave
                                     command.Header.Add("targetid", registration.ClientId);
                                 }
 
-                                var c = JsonConvert.SerializeObject(command);
-                                this._log.Message("Sending JSON message to browser " + c);
-                                this._webSocketServer.WebSocketServices.Broadcast(c);
+                                var commandJson = JsonConvert.SerializeObject(command);
+                                this._log.Message("Sending JSON message to browser " + commandJson);
+                                this._webSocketServer.WebSocketServices.Broadcast(commandJson);
                             }
                             else
                             {
@@ -174,9 +173,9 @@ namespace ElroZo.Addin.Weave
                     {
                         response.Header.Add("targetid", registration.ClientId);
                     }
-                    var j = JsonConvert.SerializeObject(response);
-                    this._log.Message("Sending JSON command to browser " + j);
-                    this._webSocketServer.WebSocketServices.Broadcast(j);
+                    var json = JsonConvert.SerializeObject(response);
+                    this._log.Message("Sending JSON command to browser " + json);
+                    this._webSocketServer.WebSocketServices.Broadcast(json);
                 }
                 else
                 {
@@ -187,15 +186,15 @@ namespace ElroZo.Addin.Weave
                         Header = request.Header
                     };
 
-                    var j = JsonConvert.SerializeObject(response);
-                    this._log.Message("Sending JSON response to browser " + j);
-                    this._webSocketServer.WebSocketServices.Broadcast(j);
+                    var json = JsonConvert.SerializeObject(response);
+                    this._log.Message("Sending JSON response to browser " + json);
+                    this._webSocketServer.WebSocketServices.Broadcast(json);
                 }
             }
         }
 
 
-        private bool getRegistrationByUrl(string url, out BrowserRegistration reg)
+        private bool GetRegistrationByUrl(string url, out BrowserRegistration reg)
         {
             url = this.CleanUrl(url);
 
@@ -220,12 +219,12 @@ namespace ElroZo.Addin.Weave
             return url;
         }
 
-        private bool getRegistrationById(string clientId, out BrowserRegistration reg)
+        private bool GetRegistrationById(string clientId, out BrowserRegistration reg)
         {
             return this._registrations.TryGetValue(clientId, out reg);
         }
 
-        private string getClientId(string url)
+        private string GetClientId(string url)
         {
             url = this.CleanUrl(url);
 
@@ -327,8 +326,8 @@ namespace ElroZo.Addin.Weave
                 return false;
             }
 
-            var execuable = GetBrowserExe();
-            if (execuable != null)
+            var executable = GetBrowserExe();
+            if (executable != null)
             {
                 var browserType = GetBrowserType();
 
@@ -353,7 +352,7 @@ namespace ElroZo.Addin.Weave
                         break;
                 }
 
-                System.Diagnostics.Process.Start(execuable, arguments);
+                System.Diagnostics.Process.Start(executable, arguments);
             }
             else
             {
@@ -363,7 +362,7 @@ namespace ElroZo.Addin.Weave
             //Pause the thread to give the system a chance to see if the page has launched
             var tries = 30;
             this._log.Message("Waiting 30 seconds for browser to start");
-            while (!this.getRegistrationByUrl(url, out reg) && tries > 0)
+            while (!this.GetRegistrationByUrl(url, out reg) && tries > 0)
             {
                 Thread.Sleep(1000);
                 if (this._token.IsCancellationRequested)
@@ -374,7 +373,7 @@ namespace ElroZo.Addin.Weave
                 tries--;
             }
 
-            if (this.getRegistrationByUrl(url, out reg))
+            if (this.GetRegistrationByUrl(url, out reg))
             {
                 this._log.Message("Browser has started");
                 return true;
@@ -428,7 +427,7 @@ namespace ElroZo.Addin.Weave
             
             var request = new WeaveServiceRequest
             {
-                Type = "register",
+                Type = WeaveServiceRequest.Register,
                 Port = _port,
                 UserId = userid,
                 Session = session
@@ -439,16 +438,16 @@ namespace ElroZo.Addin.Weave
 
         private void SendServiceMessage(WeaveServiceRequest request)
         {
-            var m = JsonConvert.SerializeObject(request);
+            var json = JsonConvert.SerializeObject(request);
 
-            using (var pipeClient = new NamedPipeClientStream(".", "elrozoservice", PipeDirection.Out, PipeOptions.None, TokenImpersonationLevel.Impersonation))
+            using (var pipeClient = new NamedPipeClientStream(".", WeaveServiceRequest.ServicePipeName, PipeDirection.Out, PipeOptions.None, TokenImpersonationLevel.Impersonation))
             {
                 try
                 {
                     pipeClient.Connect(2000);
 
                     var stream = new StreamString(pipeClient);
-                    stream.WriteString(m);
+                    stream.WriteString(json);
                     pipeClient.Flush();
                 }
                 catch (Exception ex)
@@ -469,7 +468,7 @@ namespace ElroZo.Addin.Weave
             //Unregister
             var request = new WeaveServiceRequest
             {
-                Type = "unregister",
+                Type = WeaveServiceRequest.Unregister,
                 Port = _port,
                 UserId = userid,
                 Session = session
@@ -534,16 +533,16 @@ namespace ElroZo.Addin.Weave
 
             private void OnAddinAdded(AddinRegistration addin)
             {
-                var p = new ClientResponse
+                var payload = new ClientResponse
                 {
                     {"name", addin.Name},
                     {"version", addin.Version}
                 };
 
-                var s = new ClientMessage
+                var content = new ClientMessage
                 {
                     Command = "addinadded",
-                    Payload = p
+                    Payload = payload
                 };
 
                 var message = new Message
@@ -551,7 +550,7 @@ namespace ElroZo.Addin.Weave
                     Type = "call",
                     Source = "hub",
                     Target = "weave",
-                    Content = s,
+                    Content = content,
                     Header = null
                 };
 
@@ -569,16 +568,16 @@ namespace ElroZo.Addin.Weave
 
             private void OnAddinRemoved(AddinRegistration addin)
             {
-                var p = new ClientResponse
+                var payload = new ClientResponse
                 {
                     {"name", addin.Name},
                     {"version", addin.Version}
                 };
 
-                var s = new ClientMessage
+                var content = new ClientMessage
                 {
                     Command = "addinremoved",
-                    Payload = p
+                    Payload = payload
                 };
 
                 var message = new Message
@@ -586,7 +585,7 @@ namespace ElroZo.Addin.Weave
                     Type = "call",
                     Source = "hub",
                     Target = "weave",
-                    Content = s,
+                    Content = content,
                     Header = null
                 };
 
@@ -660,27 +659,27 @@ namespace ElroZo.Addin.Weave
                     };
                 }
 
-                var v = new AddinVersion
+                var version = new AddinVersion
                 {
                     Version = Assembly.GetExecutingAssembly().GetName().Version
                 };
 
                 
-                var p = new ClientResponse
+                var payload = new ClientResponse
                 {   
                     {"addins", addinList},
                     {"clients", clientList},
                     {"userid", userid},
-                    {"version", v}
+                    {"version", version}
                 };
 
-                var s = new ClientMessage
+                var content = new ClientMessage
                 {
                     Command = "connected",
-                    Payload = p
+                    Payload = payload
                 };
 
-                var h = new MessageHeader
+                var header = new MessageHeader
                 {
                     {"weaveid", clientId}
                 };
@@ -690,8 +689,8 @@ namespace ElroZo.Addin.Weave
                     Type = "call",
                     Source = "hub",
                     Target = "weave",
-                    Content = s,
-                    Header = h
+                    Content = content,
+                    Header = header
                 };
 
                 try
@@ -714,8 +713,7 @@ namespace ElroZo.Addin.Weave
                 this._addinRegistry.AddinRegistered -= OnAddinRegistered;
                 this._addinRegistry.AddinUnregistered -= OnAddinUnregistered;
 
-                BrowserRegistration exRegistration;
-                if (clientId != null) this._registrations.TryRemove(clientId, out exRegistration);
+                if (clientId != null) this._registrations.TryRemove(clientId, out _);
                 
                 this._log.Message("Client disconnected " + clientId);
                 this._log.Message(string.Format("Session count {0}", Sessions.Count));
@@ -729,9 +727,9 @@ namespace ElroZo.Addin.Weave
 
                     try
                     {
-                        var request = (WeaveClientMessage)JsonConvert.DeserializeObject(e.Data, typeof(WeaveClientMessage));
+                        var request = JsonConvert.DeserializeObject<WeaveClientMessage>(e.Data);
 
-                        var s = new ClientMessage
+                        var content = new ClientMessage
                         {
                             Command = request.Command,
                             Payload = request.Payload
@@ -740,10 +738,10 @@ namespace ElroZo.Addin.Weave
                         var message = new Message
                         {
                             Type = request.Type,
-                            Source = request.Soure,
+                            Source = request.Source,
                             Target = request.Target,
                             Header = request.Header,
-                            Content = s,
+                            Content = content,
                             Url = request.Url
                         };
 

@@ -154,9 +154,9 @@ namespace ElroZo.Addin.Weave
             protected override void OnOpen()
             {
                 _log.Message($"Client connected {Sessions.Count}");
-                var sessionid = Context.QueryString["clientid"];
+                var clientId = Context.QueryString["clientid"];
                 var userid = Context.QueryString["userid"];
-                if (userid == null || sessionid == null)
+                if (userid == null || clientId == null)
                 {
                     _log.Message("Invalid request, no userid and/or clientid provided");
                     return;
@@ -178,7 +178,7 @@ namespace ElroZo.Addin.Weave
                             _log.Message($"Redirecting browser websocket to port {port} for user {username}");
 
                             var payload = new Dictionary<string, object> { { "port", port }, { "userid", username } };
-                            var header = new MessageHeader { { "weaveid", sessionid } };
+                            var header = new MessageHeader { { "weaveid", clientId } };
 
                             var switchMessage = new WeaveClientMessage { Command = "switch", Payload = payload, Header = header };
                             var json = JsonConvert.SerializeObject(switchMessage);
@@ -188,7 +188,7 @@ namespace ElroZo.Addin.Weave
                     else if (_registrations.Count == 0)
                     {
                         _log.Message("ElroZo user component is not running");
-                        var header = new MessageHeader { { "weaveid", sessionid } };
+                        var header = new MessageHeader { { "weaveid", clientId } };
                         var msg = new WeaveClientError { Header = header, Message = "ElroZo user component is not running" };
                         var json = JsonConvert.SerializeObject(msg);
                         Send(json);
@@ -197,7 +197,7 @@ namespace ElroZo.Addin.Weave
                     else
                     {
                         _log.Message("Multiple clients logged in, anonymous support is not available");
-                        var header = new MessageHeader { { "weaveid", sessionid } };
+                        var header = new MessageHeader { { "weaveid", clientId } };
                         var msg = new WeaveClientError { Header = header, Message = "User must be authenticated" };
                         var json = JsonConvert.SerializeObject(msg);
                         Send(json);
@@ -208,7 +208,7 @@ namespace ElroZo.Addin.Weave
                 {
                     _log.Message($"Redirecting browser websocket to port {elrozoPort} for {userid}");
                     var payload = new Dictionary<string, object> { { "port", elrozoPort }, };
-                    var header = new MessageHeader { { "weaveid", sessionid } };
+                    var header = new MessageHeader { { "weaveid", clientId } };
 
                     var switchMessage = new WeaveClientMessage { Command = "switch", Payload = payload, Header = header };
                     var json = JsonConvert.SerializeObject(switchMessage);
@@ -218,10 +218,10 @@ namespace ElroZo.Addin.Weave
                 else
                 {
                     _log.Message("No ElroZo is registered for user " + userid);
-                    var header2 = new MessageHeader { { "weaveid", sessionid } };
-                    var msg2 = new WeaveClientError { Header = header2, Message = "A ElroZo user component is not running for the user " + userid };
-                    var json2 = JsonConvert.SerializeObject(msg2);
-                    Send(json2);
+                    var header = new MessageHeader { { "weaveid", clientId } };
+                    var msg = new WeaveClientError { Header = header, Message = "A ElroZo user component is not running for the user " + userid };
+                    var json = JsonConvert.SerializeObject(msg);
+                    Send(json);
                 }
             }
 

@@ -81,7 +81,7 @@ namespace ElroZo.Addin.Weave
         }
 
         [DataMember(IsRequired = true, Name = "source")]
-        public string Soure { get; set; }
+        public string Source { get; set; }
 
         [DataMember(IsRequired = true, Name = "target")]
         public string Target { get; set; }
