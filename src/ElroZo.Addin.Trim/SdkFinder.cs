@@ -19,12 +19,12 @@ namespace ElroZo.Addin.Trim
 			var installDir = GetRegistryInstall();
 			if (installDir == null)
 			{
-				installDir = getTR5();
+				installDir = GetTR5Install();
 			}
 
 			if (installDir == null)
 			{
-				installDir = getDirectory();
+				installDir = GetProgramFilesInstall();
 			}
 
 			return installDir;
@@ -76,7 +76,7 @@ namespace ElroZo.Addin.Trim
 			return null;
 		}
 
-		private static String getDirectory()
+		private static String GetProgramFilesInstall()
 		{
 			String[] paths32 =
 			{
@@ -125,7 +125,7 @@ namespace ElroZo.Addin.Trim
 		}
 
 
-		private static string getTR5()
+		private static string GetTR5Install()
 		{
 			var hives = new[] { Registry.LocalMachine, Registry.CurrentUser };
 

@@ -14,8 +14,8 @@ namespace ElroZo.Addin.Trim {
         }
 
         public void Send(dynamic dbId, dynamic field, dynamic ids) {
-            dynamic id = dbId.Value;                                        // Database Id
-            dynamic f = field.Value;                                        // Field Name
+            dynamic databaseId = dbId.Value;
+            dynamic fieldName = field.Value;
             _log.Message($"Setting Trim binary search path to {_path}");
             // This is set before the first TrimApplication call below, so the SDK binaries are
             // loaded from this path.
@@ -48,30 +48,30 @@ namespace ElroZo.Addin.Trim {
                 _log.Message(string.Format("Application runtime {0}", TrimApplication.RuntimeEnvironment));
             }
             try {
-                string pfx = "";                                            // Prefix to field
-                string sfx = "";                                            // Suffix to field
+                string prefix = "";
+                string suffix = "";
                 // Field spec is "Field|Prefix|Suffix". For example "Ref|AB-|/X" gives field "Ref",
                 // prefix "AB-" and suffix "/X". Only the first two bars split. Any further bar
                 // stays inside the suffix.
-                dynamic i = f.IndexOf('|');
+                dynamic index = fieldName.IndexOf('|');
                 // A bar at index 0 is not split, so "|x" is used whole as the field name.
-                if (i > 0) {
-                    string _f = f.Substring(i + 1);
-                    f = f.Substring(0, i);
-                    i = _f.IndexOf('|');
-                    if (i < 0) {
-                        pfx = _f;
+                if (index > 0) {
+                    string prefixAndSuffix = fieldName.Substring(index + 1);
+                    fieldName = fieldName.Substring(0, index);
+                    index = prefixAndSuffix.IndexOf('|');
+                    if (index < 0) {
+                        prefix = prefixAndSuffix;
                     } else {
-                        pfx = _f.Substring(0, i);
-                        sfx = _f.Substring(i + 1);
+                        prefix = prefixAndSuffix.Substring(0, index);
+                        suffix = prefixAndSuffix.Substring(index + 1);
                     }
                 }
-                _log.Message($"Field '{f}'");
-                _log.Message($"Prefix '{pfx}'");
-                _log.Message($"Suffix '{sfx}'");
+                _log.Message($"Field '{fieldName}'");
+                _log.Message($"Prefix '{prefix}'");
+                _log.Message($"Suffix '{suffix}'");
 
                 // The field name "#" means match on record number instead of a user field.
-                bool isRecordNumber = f == "#";
+                bool isRecordNumber = fieldName == "#";
                 if (!TrimApplicationBase.HasBeenInitialized) {
                     _log.Message("Initializing application");
                     TrimApplicationBase.Initialize();
@@ -80,8 +80,8 @@ namespace ElroZo.Addin.Trim {
                 }
                 _log.Message("Creating database");
                 using (var db = new Database()) {
-                    _log.Message($"Setting database id to {id}");
-                    db.Id = Convert.ToString(id);
+                    _log.Message($"Setting database id to {databaseId}");
+                    db.Id = Convert.ToString(databaseId);
                     if (!db.IsValid) {
                         _log.Message("Database is not valid");
                         _log.Message(db.ErrorMessage);
@@ -91,7 +91,7 @@ namespace ElroZo.Addin.Trim {
                         _log.Message($"Connecting database");
                         db.Connect();
                         if (!db.IsConnected) {
-                            _log.Message($"Unable to connect to {id}");
+                            _log.Message($"Unable to connect to {databaseId}");
                             throw new Exception("Unable to connect to HPE CM database");
                         } else {
                             _log.Message($"Database is connected");
@@ -101,14 +101,14 @@ namespace ElroZo.Addin.Trim {
                                 var search = new TrimMainObjectSearch(db, BaseObjectTypes.Record);
                                 if (isRecordNumber) {
                                     _log.Message("Building record number search");
-                                    for (int i1 = 0; i1 < ids.Count; i1++) {
+                                    for (int i = 0; i < ids.Count; i++) {
                                         TrimSearchClause clause = new TrimSearchClause(db, BaseObjectTypes.Record, SearchClauseIds.RecordNumber);
-                                        clause.SetCriteriaFromString(pfx + ids[i1] + sfx);
+                                        clause.SetCriteriaFromString(prefix + ids[i] + suffix);
                                         search.AddSearchClause(clause);
                                         // The first clause stands alone. Each later clause is
                                         // combined with the ones before it by Or, so three ids
                                         // give c0 c1 Or c2 Or. With no ids, no clause is added.
-                                        if (i1 > 0) {
+                                        if (i > 0) {
                                             search.Or();
                                         }
                                     }
@@ -116,21 +116,21 @@ namespace ElroZo.Addin.Trim {
                                     _log.Message("Building user field search");
                                     // If no field definition has this name, no clause is added.
                                     // The search is still displayed below.
-                                    TrimObject o = db.FindTrimObjectByName(BaseObjectTypes.FieldDefinition, f);
-                                    if (o is FieldDefinition) {
-                                        var fd = (FieldDefinition)o;
-                                        _log.Message($"udf {o}");
+                                    TrimObject trimObject = db.FindTrimObjectByName(BaseObjectTypes.FieldDefinition, fieldName);
+                                    if (trimObject is FieldDefinition) {
+                                        var fd = (FieldDefinition)trimObject;
+                                        _log.Message($"udf {trimObject}");
 
-                                        for (int i1 = 0; i1 < ids.Count; i1++) {
+                                        for (int i = 0; i < ids.Count; i++) {
                                             TrimSearchClause clause = new TrimSearchClause(db, BaseObjectTypes.Record, fd);
-                                            clause.SetCriteriaFromString(pfx + ids[i1] + sfx);
+                                            clause.SetCriteriaFromString(prefix + ids[i] + suffix);
                                             search.AddSearchClause(clause);
-                                            if (i1 > 0) {
+                                            if (i > 0) {
                                                 search.Or();
                                             }
                                         }
                                     } else {
-                                        _log.Message($"User field {f} not found");
+                                        _log.Message($"User field {fieldName} not found");
                                     }
                                 }
                                 _log.Message("Search string " + search.SearchString);

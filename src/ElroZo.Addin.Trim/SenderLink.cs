@@ -32,7 +32,7 @@ namespace ElroZo.Addin.Trim
         /// </summary>
         public void Send(dynamic dbId, dynamic field, dynamic ids)
         {
-            var record = dbId.Value;
+            var databaseId = dbId.Value;
             var dbField = field.Value;
 
             _log.Message("Setting Trim binary search path to " + _path);
@@ -82,18 +82,18 @@ namespace ElroZo.Addin.Trim
                 var index = dbField.IndexOf('|');
                 if (index > 0)
                 {
-                    var dbTemp = dbField.Substring(index + 1);
+                    var prefixAndSuffix = dbField.Substring(index + 1);
                     dbField = dbField.Substring(0, index);
 
-                    index = dbTemp.IndexOf('|');
+                    index = prefixAndSuffix.IndexOf('|');
                     if (index < 0)
                     {
-                        prefix = dbTemp;
+                        prefix = prefixAndSuffix;
                     }
                     else
                     {
-                        prefix = dbTemp.Substring(0, index);
-                        suffix = dbTemp.Substring(index + 1);
+                        prefix = prefixAndSuffix.Substring(0, index);
+                        suffix = prefixAndSuffix.Substring(index + 1);
                     }
                 }
                 _log.Message($"Field '{dbField}'");
@@ -101,7 +101,7 @@ namespace ElroZo.Addin.Trim
                 _log.Message($"Suffix '{suffix}'");
 
                 // "#" selects a search on record number instead of a user-defined field.
-                var number = dbField == "#";
+                var isRecordNumber = dbField == "#";
 
                 // Initialize runs at most once per process. Repeated calls to Send reuse the
                 // earlier initialization.
@@ -118,10 +118,10 @@ namespace ElroZo.Addin.Trim
                 _log.Message("Creating database");
                 using (var db = new Database())
                 {
-                    _log.Message($"Setting database id to {record}");
+                    _log.Message($"Setting database id to {databaseId}");
                     // The host passes the id dynamically, so it is converted to a string before it
                     // is assigned.
-                    db.Id = Convert.ToString(record);
+                    db.Id = Convert.ToString(databaseId);
                     if (!db.IsValid)
                     {
                         _log.Message("Database is not valid");
@@ -134,7 +134,7 @@ namespace ElroZo.Addin.Trim
                     db.Connect();
                     if (!db.IsConnected)
                     {
-                        _log.Message($"Unable to connect to {record}");
+                        _log.Message($"Unable to connect to {databaseId}");
                         throw new Exception("Unable to connect to HPE CM database");
                     }
 
@@ -149,15 +149,15 @@ namespace ElroZo.Addin.Trim
                         _log.Message("Creating search");
                         var search = new TrimMainObjectSearch(db, BaseObjectTypes.Record);
 
-                        if (number)
+                        if (isRecordNumber)
                         {
                             _log.Message("Building record number search");
                             var i = 0;
                             while (i < ids.Count)
                             {
-                                var sc = new TrimSearchClause(db, BaseObjectTypes.Record, SearchClauseIds.BaseNumber);
-                                sc.SetCriteriaFromString(prefix + ids[i] + suffix);
-                                search.AddSearchClause(sc);
+                                var clause = new TrimSearchClause(db, BaseObjectTypes.Record, SearchClauseIds.BaseNumber);
+                                clause.SetCriteriaFromString(prefix + ids[i] + suffix);
+                                search.AddSearchClause(clause);
                                 // Clauses are combined in postfix order. The first clause stands
                                 // alone, and each later one is ORed with everything before it. For
                                 // ids A, B, C this gives A, B, Or, C, Or, meaning (A or B) or C.
@@ -181,9 +181,9 @@ namespace ElroZo.Addin.Trim
                                 var i = 0;
                                 while (i < ids.Count)
                                 {
-                                    var sc = new TrimSearchClause(db, BaseObjectTypes.Record, fd);
-                                    sc.SetCriteriaFromString(prefix + ids[i] + suffix);
-                                    search.AddSearchClause(sc);
+                                    var clause = new TrimSearchClause(db, BaseObjectTypes.Record, fd);
+                                    clause.SetCriteriaFromString(prefix + ids[i] + suffix);
+                                    search.AddSearchClause(clause);
                                     if (i > 0)
                                     {
                                         search.Or();
@@ -202,27 +202,27 @@ namespace ElroZo.Addin.Trim
 
                         // The random name has its extension removed. The path that MakeReference
                         // returns is the one launched and deleted, not this base path.
-                        var base64 = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
-                        var path = Path.Combine(Path.GetTempPath(), base64);
+                        var fileName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
+                        var path = Path.Combine(Path.GetTempPath(), fileName);
                         var reference = search.MakeReference(path);
                         _log.Message($"Launching Trim from {reference}");
 
-                        using (var p = new Process())
+                        using (var process = new Process())
                         {
                             bool exited = false;
                             try
                             {
-                                p.StartInfo.FileName = reference;
-                                p.EnableRaisingEvents = true;
+                                process.StartInfo.FileName = reference;
+                                process.EnableRaisingEvents = true;
                                 // Exited only fires because EnableRaisingEvents is set. The
                                 // handler deletes the reference file and sets the flag that ends
                                 // the wait loop.
-                                p.Exited += (sender, e) =>
+                                process.Exited += (sender, e) =>
                                 {
                                     Cleanup(reference, _log, out exited);
                                 };
                                 _log.Message($"Starting Trim process from {reference}");
-                                p.Start();
+                                process.Start();
                             }
                             catch (Exception ex)
                             {
