@@ -41,16 +41,16 @@ namespace AuthorityWeave
                 log.Message("Either provide the URL as the first parameter or set the registry String HKLM\\SOFTWARE\\Renvotor\\ElroZo\\Authority\\StartupURL");
             }
 
-            using (var cc = new MessageQueue(""))
+            using (var queue = new MessageQueue(""))
             {
                 log.Message("Asking Weave to update selection from Authority");
                 var msg = req.Custom("com.renvotor.authority.Get", null);
-                if (cc.Send(msg))
+                if (queue.Send(msg))
                 {
                     log.Message("Bringing Weave to front");
                     // Bringing to front is only attempted after the update command was accepted,
                     // and its result is ignored.
-                    cc.Send(req.BringToFront());
+                    queue.Send(req.BringToFront());
                 }
                 else
                 {

@@ -84,7 +84,7 @@ namespace TrimWeave
                 string layer = args[0];
                 // With exactly one argument that is not an existing file, execution falls through
                 // to here, where the count check below exits with code 3.
-                string id = fixId(args[1]);
+                string id = FixId(args[1]);
                 string url = null;
                 // A third argument is taken as the URL; with four or more, the fourth or fifth is
                 // used instead, and the third is ignored.
@@ -123,11 +123,11 @@ namespace TrimWeave
                 else
                 {
                     log.Message("Updating selection");
-                    Dictionary<string, object> args1 = new Dictionary<string, object>(2) {
+                    Dictionary<string, object> payload = new Dictionary<string, object>(2) {
                         { "entity", layer },
                         { "ids", id },
                     };
-                    mq.Send(wr.Custom("com.renvotor.trim.SetSelection", args1));
+                    mq.Send(wr.Custom("com.renvotor.trim.SetSelection", payload));
                 }
 
                 // Raise the Trim main window.
@@ -155,7 +155,7 @@ namespace TrimWeave
         /// Strips matched surrounding quotes repeatedly, then any unmatched leading or trailing
         /// ones. For example, ""abc" becomes abc, and a lone quote becomes the empty string.
         /// </summary>
-        private static string fixId(string id)
+        private static string FixId(string id)
         {
             // Sometimes extra quotes get added, so filter them out.
             while (id.Length > 1 && id.StartsWith("\"") && id.EndsWith("\""))

@@ -71,17 +71,17 @@ namespace TrimWeave
                 // field name.
                 if(index > 0)
                 {
-                    string srAndPreSuf = field.Substring(index+1);
+                    string prefixAndSuffix = field.Substring(index+1);
                     field = field.Substring(0, index);
-                    index = srAndPreSuf.IndexOf('|');
+                    index = prefixAndSuffix.IndexOf('|');
                     if(index < 0)
                     {
-                        prefix = srAndPreSuf;
+                        prefix = prefixAndSuffix;
                     }
                     else
                     {
-                        prefix = srAndPreSuf.Substring(0, index);
-                        suffix = srAndPreSuf.Substring(index+1);
+                        prefix = prefixAndSuffix.Substring(0, index);
+                        suffix = prefixAndSuffix.Substring(index+1);
                     }
                 }
 
