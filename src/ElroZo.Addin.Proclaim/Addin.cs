@@ -84,14 +84,14 @@ namespace ElroZo.Addin.Proclaim
             // Unlike the constructor check, this does not test for a null type, so if the ProgID
             // is not registered, CreateInstance throws before the try is entered and nothing needs
             // disposing.
-            object linkagesLinkages = Activator.CreateInstance(linkagesType);
+            object linkagesObject = Activator.CreateInstance(linkagesType);
             try
             {
                 Log.Message("Opening ProAppLink.Linkages");
                 // The arguments are passed by position and must stay in this order; all seven
                 // connection values come from the last "init" message and are null if "init" has
                 // not been received yet.
-                linkagesType.InvokeMember("OpenLinkages", BindingFlags.InvokeMethod, null, linkagesLinkages, new object[]{
+                linkagesType.InvokeMember("OpenLinkages", BindingFlags.InvokeMethod, null, linkagesObject, new object[]{
                     _dataSourceName,
                     _server,
                     _database,
@@ -102,14 +102,14 @@ namespace ElroZo.Addin.Proclaim
                     entity
                 });
                 Log.Message("Counting ProAppLink.Linkages");
-                int count = (int)linkagesType.InvokeMember("Count", BindingFlags.InvokeMethod, null, linkagesLinkages, NoArgs);
+                int count = (int)linkagesType.InvokeMember("Count", BindingFlags.InvokeMethod, null, linkagesObject, NoArgs);
                 // The Linkages collection is 1-based: indices run from 1 through Count inclusive,
                 // so a Count of 3 reads items 1, 2 and 3, and a Count of 0 returns an empty
                 // "linkages" list.
                 for (int linkId = 1; linkId <= count; ++linkId)
                 {
                     Log.Message($"Retrieving ProAppLink.Linkages {linkId}");
-                    object linkage = linkagesType.InvokeMember("Item", BindingFlags.InvokeMethod, null, linkagesLinkages, new object[] { linkId });
+                    object linkage = linkagesType.InvokeMember("Item", BindingFlags.InvokeMethod, null, linkagesObject, new object[] { linkId });
                     linkages.Add(MakeLinkage(linkage));
                 }
             }
@@ -117,7 +117,7 @@ namespace ElroZo.Addin.Proclaim
             {
                 // Dispose runs even when OpenLinkages or an Item read throws, so the COM object is
                 // released on every path out of the try.
-                linkagesType.InvokeMember("Dispose", BindingFlags.InvokeMethod, null, linkagesLinkages, NoArgs);
+                linkagesType.InvokeMember("Dispose", BindingFlags.InvokeMethod, null, linkagesObject, NoArgs);
             }
             Log.Message($"Found {linkages.Count} linkages");
             ClientResponse response = new ClientResponse();

@@ -86,11 +86,10 @@ namespace ElroZoProclaim
 
 			_log.Message(string.Format("Extracted {0} Ids from xml", ids.Length));
 
-			var queue = _queue;
 			// The "ids" array may hold null entries for VALUE elements without a Value attribute.
 			var data = new Dictionary<string, object>(2) { { "entity", entity }, { "ids", ids } };
 
-			queue.Send(_requests.Custom("com.renvotor.proclaim.SetSelection", data));
+			_queue.Send(_requests.Custom("com.renvotor.proclaim.SetSelection", data));
 			// The result reflects only the bring-to-front send, not the selection send above.
 			return _queue.Send(_requests.BringToFront());
 		}

@@ -40,7 +40,7 @@ namespace Pathway
         {
             try
             {
-                var theAssembly = Assembly.GetExecutingAssembly().Location;
+                var assemblyPath = Assembly.GetExecutingAssembly().Location;
                 var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 var process = new Process
                 {
@@ -52,7 +52,7 @@ namespace Pathway
                         RedirectStandardInput = false,
                         RedirectStandardOutput = false,
                         RedirectStandardError = false,
-                        Arguments = "/codebase /nologo \"" + theAssembly + "\""
+                        Arguments = "/codebase /nologo \"" + assemblyPath + "\""
                     }
                 };
                 // Each run is waited for in turn so the two regasm processes never write the
@@ -69,7 +69,7 @@ namespace Pathway
                 process.StartInfo.RedirectStandardInput = false;
                 process.StartInfo.RedirectStandardOutput = false;
                 process.StartInfo.RedirectStandardError = false;
-                process.StartInfo.Arguments = "/codebase /nologo \"" + theAssembly + "\"";
+                process.StartInfo.Arguments = "/codebase /nologo \"" + assemblyPath + "\"";
                 process.Start();
                 process.WaitForExit();
             }
@@ -86,7 +86,7 @@ namespace Pathway
         {
             try
             {
-                var theAssembly = Assembly.GetExecutingAssembly().Location;
+                var assemblyPath = Assembly.GetExecutingAssembly().Location;
                 var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 var process = new Process
                 {
@@ -98,7 +98,7 @@ namespace Pathway
                         RedirectStandardInput = false,
                         RedirectStandardOutput = false,
                         RedirectStandardError = false,
-                        Arguments = "/codebase /nologo /unregister \"" + theAssembly + "\""
+                        Arguments = "/codebase /nologo /unregister \"" + assemblyPath + "\""
                     }
                 };
                 process.Start();
@@ -110,7 +110,7 @@ namespace Pathway
                 process.StartInfo.RedirectStandardInput = false;
                 process.StartInfo.RedirectStandardOutput = false;
                 process.StartInfo.RedirectStandardError = false;
-                process.StartInfo.Arguments = "/codebase /nologo /unregister \"" + theAssembly + "\"";
+                process.StartInfo.Arguments = "/codebase /nologo /unregister \"" + assemblyPath + "\"";
                 process.Start();
                 process.WaitForExit();
             }
