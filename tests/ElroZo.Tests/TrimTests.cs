@@ -112,7 +112,7 @@ namespace ElroZo.Tests
                 Assert.False(File.Exists(parameters));
 
                 trimWeave = machine.Start("mono", Machine.Bin + "/TrimWeave.exe parcel");
-                Assert.Equal(0, machine.Start("xdotool", "search --sync --name ^TrimWeave$ windowfocus --sync key Return").WaitForExit());
+                Assert.Equal(0, machine.Start("xdotool", "search --sync --onlyvisible --name ^TrimWeave$ windowfocus --sync key Return").WaitForExit());
                 Assert.Equal(3, trimWeave.WaitForExit());
                 Assert.Contains("Incorrect number of parameters", trimWeave.Output);
             }
